@@ -1,0 +1,289 @@
+namespace DranoTec.Helper.SignHash.Pkcs7Signature
+{
+    using System;
+    using System.IO;
+    using System.Reflection;
+
+    using log4net;
+
+    using DranoTec.Handler;
+
+    public class SigningPkcs7
+    {
+        private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+        private bool ouStr2;
+
+        public PDFInfo SignPDF(RequestSign dataDes)
+        {
+            CertDetails certInfo = new CertDetails();
+
+            PDFInfo PDFInfo = new PDFInfo();
+
+            try
+            {
+                string userId = dataDes.UserId;
+
+                string orgUnit = dataDes.OU;
+
+                string pin = dataDes.Pin;
+
+                string RootPath = Directory.GetCurrentDirectory();
+
+                CertXMLInfoHandler certHandler = new CertXMLInfoHandler();
+
+                string CertData = System.Configuration.ConfigurationManager.AppSettings.Get("CertData");
+
+                CertDetails cert = certHandler.ReadCertXML(RootPath + CertData);
+
+                bool userIdMatch = cert.SubjectDN.Replace(" ", "").Contains(userId);
+
+                if (!string.IsNullOrEmpty(orgUnit))
+                {
+                    string orgUnitNoSpace = orgUnit.Replace(" ", "");
+
+                    ouStr2 = cert.SubjectDN.Replace(" ", "").Contains("OU=" + orgUnitNoSpace);
+
+                    log.Info("remove whitespace : " + cert.SubjectDN.Replace(" ", ""));
+                }
+                else
+                {
+                    orgUnit = "";
+
+                    log.Info("OU is null");
+                }
+
+                log.Info("verify userID : " + userIdMatch.ToString().ToUpper() + ", Value = " + userId);
+
+                log.Info("verify OU : " + ouStr2.ToString().ToUpper() + ", Value = " + orgUnit);
+
+                if (cert.ErrCode == "000")
+                {
+                    if (cert.userSERIALNUMBER == userId || cert.UserSN == userId && userIdMatch.Equals(true) && userId.Length >= 10)
+                    {
+                        if (cert.UserOU == orgUnit || ouStr2.Equals(true))
+                        {
+                            log.Info("Request userID equal to Current cert userID");
+
+                            log.Info("Request OU equal to Current cert OU");
+
+                            if (cert.CertStorage.CaseInsensitiveContains("Token", StringComparison.CurrentCultureIgnoreCase))
+                            {
+                                log.Info("Request Sign equal to Token");
+
+                                ReadTokenCert readToken = new ReadTokenCert();
+
+                                certInfo = readToken.GetTokenCert("Token", cert.CertResource, pin);
+
+                                if (certInfo.ErrCode != "000")
+                                {
+                                    PDFInfo.ErrMsg = certInfo.ErrMsg;
+                                    PDFInfo.ErrCode = certInfo.ErrCode;
+
+                                    log.Error(PDFInfo.ErrCode + " - " + PDFInfo.ErrMsg);
+
+                                    return PDFInfo;
+                                }
+
+                                Pkcs7SignHashToken signToken = new Pkcs7SignHashToken();
+
+                                PDFInfo = signToken.SignPDF(dataDes, cert.CertResource, pin);
+
+                                return PDFInfo;
+                            }
+
+                            if (cert.CertStorage.CaseInsensitiveContains("SoftCert", StringComparison.CurrentCultureIgnoreCase))
+                            {
+                                ReadSoftCert readSoft = new ReadSoftCert();
+
+                                certInfo = readSoft.GetSoftCert("SafeNet", cert.CertPath, pin);
+
+                                if (certInfo.ErrCode != "000")
+                                {
+                                    PDFInfo.ErrMsg = certInfo.ErrMsg;
+                                    PDFInfo.ErrCode = certInfo.ErrCode;
+
+                                    log.Error(PDFInfo.ErrCode + " - " + PDFInfo.ErrMsg);
+
+                                    return PDFInfo;
+                                }
+
+                                Pkcs7SignHashSoftCert signSoft = new Pkcs7SignHashSoftCert();
+
+                                PDFInfo = signSoft.SignPDF(dataDes, pin, cert.CertPath);
+
+                                return PDFInfo;
+                            }
+
+                            PDFInfo.ErrCode = "101";
+                            PDFInfo.ErrMsg = "Storage type not found";
+
+                            log.Error("Error to Sign hash : " + PDFInfo.ErrCode + " - " + PDFInfo.ErrMsg);
+
+                            return PDFInfo;
+                        }
+                    }
+                }
+
+                if (cert.ErrCode == "000")
+                {
+                    if (cert.userSERIALNUMBER == userId || cert.UserSN == userId && userIdMatch.Equals(true) && userId.Length >= 10)
+                    {
+                        if (cert.UserOU != orgUnit || ouStr2.Equals(false))
+                        {
+                            log.Info("Request userID equal to Current cert userID");
+
+                            log.Info("Cert dont have OU");
+
+                            if (cert.CertStorage.CaseInsensitiveContains("Token", StringComparison.CurrentCultureIgnoreCase))
+                            {
+                                log.Info("Request Sign equal to Token");
+
+                                StatusInfo tokenStatus = TokenPresent.Token();
+
+                                log.Info("ErrCode : " + tokenStatus.ErrCode);
+
+                                log.Info("ErrMsg : " + tokenStatus.ErrMsg);
+
+                                if (tokenStatus.ErrCode != "000")
+                                {
+                                    PDFInfo.ErrCode = "205";
+                                    PDFInfo.ErrMsg = tokenStatus.ErrMsg;
+
+                                    log.Error(PDFInfo.ErrCode + " - " + PDFInfo.ErrMsg);
+
+                                    return PDFInfo;
+                                }
+
+                                ReadTokenCert readToken = new ReadTokenCert();
+
+                                certInfo = readToken.GetTokenCert("Token", tokenStatus.ErrMsg, pin);
+
+                                if (certInfo.ErrCode != "000")
+                                {
+                                    PDFInfo.ErrMsg = certInfo.ErrMsg;
+                                    PDFInfo.ErrCode = certInfo.ErrCode;
+
+                                    log.Error(PDFInfo.ErrCode + " - " + PDFInfo.ErrMsg);
+
+                                    return PDFInfo;
+                                }
+
+                                bool hasUserId = certInfo.SubjectDN.Contains(userId);
+
+                                bool hasOrgUnit = certInfo.SubjectDN.Contains(orgUnit);
+
+                                log.Info("bool IC : " + hasUserId.ToString());
+
+                                log.Info("bool OU : " + hasOrgUnit.ToString());
+
+                                if (hasUserId.Equals(false) && userId.Length >= 10)
+                                {
+                                    PDFInfo.ErrMsg = "Authentication failed, Invalid UserID";
+                                    PDFInfo.ErrCode = "101";
+
+                                    log.Error(PDFInfo.ErrCode + " - " + PDFInfo.ErrMsg);
+
+                                    return PDFInfo;
+                                }
+
+                                if (certInfo.CertIssuer.Contains("GPKI Sub CA").Equals(false))
+                                {
+                                    log.Info("Cert issuer other than GPKI Sub CA");
+
+                                    if (hasOrgUnit.Equals(false))
+                                    {
+                                        PDFInfo.ErrMsg = "User dont have OU";
+
+                                        log.Info(PDFInfo.ErrMsg);
+                                    }
+                                }
+
+                                Pkcs7SignHashToken signToken = new Pkcs7SignHashToken();
+
+                                PDFInfo = signToken.SignPDF(dataDes, cert.CertResource, pin);
+
+                                return PDFInfo;
+                            }
+
+                            if (cert.CertStorage.CaseInsensitiveContains("SoftCert", StringComparison.CurrentCultureIgnoreCase))
+                            {
+                                ReadSoftCert readSoft = new ReadSoftCert();
+
+                                certInfo = readSoft.GetSoftCert("SafeNet", cert.CertPath, pin);
+
+                                if (certInfo.ErrCode != "000")
+                                {
+                                    PDFInfo.ErrMsg = certInfo.ErrMsg;
+                                    PDFInfo.ErrCode = certInfo.ErrCode;
+
+                                    log.Error(PDFInfo.ErrCode + " - " + PDFInfo.ErrMsg);
+
+                                    return PDFInfo;
+                                }
+
+                                bool hasUserId = certInfo.SubjectDN.Contains(userId);
+
+                                bool hasOrgUnit = certInfo.SubjectDN.Contains(orgUnit);
+
+                                log.Info("bool IC : " + hasUserId.ToString());
+
+                                log.Info("bool OU : " + hasOrgUnit.ToString());
+
+                                if (hasUserId.Equals(false) && userId.Length >= 10)
+                                {
+                                    PDFInfo.ErrMsg = "Authentication failed, Invalid UserID";
+                                    PDFInfo.ErrCode = "101";
+
+                                    log.Error(PDFInfo.ErrCode + " - " + PDFInfo.ErrMsg);
+
+                                    return PDFInfo;
+                                }
+
+                                if (certInfo.CertIssuer.Contains("GPKI Sub CA").Equals(false))
+                                {
+                                    log.Info("Cert issuer other than GPKI Sub CA");
+
+                                    if (hasOrgUnit.Equals(false))
+                                    {
+                                        PDFInfo.ErrMsg = "User dont have OU";
+
+                                        log.Info(PDFInfo.ErrMsg);
+                                    }
+                                }
+
+                                Pkcs7SignHashSoftCert signSoft = new Pkcs7SignHashSoftCert();
+
+                                PDFInfo = signSoft.SignPDF(dataDes, pin, cert.CertPath);
+
+                                return PDFInfo;
+                            }
+
+                            PDFInfo.ErrCode = "101";
+                            PDFInfo.ErrMsg = "Storage type not found";
+
+                            log.Error("Error to Sign hash : " + PDFInfo.ErrCode + " - " + PDFInfo.ErrMsg);
+
+                            return PDFInfo;
+                        }
+                    }
+                }
+
+                PDFInfo.ErrCode = "111";
+                PDFInfo.ErrMsg = "Your requested UserID of EfsID is not same as configured certificate, Please do quick setup again";
+
+                log.Error("Error to Sign hash : " + PDFInfo.ErrCode + " - " + PDFInfo.ErrMsg);
+
+                return PDFInfo;
+            }
+            catch (Exception ex)
+            {
+                PDFInfo.ErrMsg = ex.Message;
+
+                log.Error("Exception in SignHash() : " + ex);
+            }
+
+            return PDFInfo;
+        }
+    }
+}
