@@ -89,6 +89,30 @@ namespace DranoTec.CertVerifierService {
 		public string x509Certificate;
 	}
 
+	/// <remarks/>
+	[System.CodeDom.Compiler.GeneratedCodeAttribute("XamarinStudio", "8.3.11.1")]
+	[System.SerializableAttribute()]
+	[System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="https://eip.calsavex.gov.my/services")]
+	public enum VerifyCertRequestSource {
+
+		/// <remarks/>
+		TGATE,
+	}
+
+	/// <remarks/>
+	[System.CodeDom.Compiler.GeneratedCodeAttribute("XamarinStudio", "8.3.11.1")]
+	[System.SerializableAttribute()]
+	[System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="https://eip.calsavex.gov.my/services")]
+	public enum VerifyCertRequestEventName {
+
+		/// <remarks/>
+		CertVerifierService,
+	}
+
+	/// <remarks/>
+	[System.CodeDom.Compiler.GeneratedCodeAttribute("XamarinStudio", "8.3.11.1")]
+	public delegate void CallMTIDCertVerifierWSCompletedEventHandler(object sender, CallMTIDCertVerifierWSCompletedEventArgs e);
+
 
 [System.CodeDom.Compiler.GeneratedCodeAttribute("XamarinStudio", "8.3.11.1")]
 [System.Diagnostics.DebuggerStepThroughAttribute()]

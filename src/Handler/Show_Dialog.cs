@@ -54,6 +54,19 @@ namespace DranoTec.Handler
             Console.WriteLine("Alert Result: {0}, Suppress: {1}", result, alert.SuppressionButton.State == NSCellStateValue.On);
             Console.WriteLine("Alert Get Pin: {0}", pin_input.StringValue);
 
+            switch (result)
+            {
+                case (int)NSAlertButtonReturn.First:
+                    tcs.SetResult(MessageResult.OK);
+                    break;
+                case (int)NSAlertButtonReturn.Second:
+                    tcs.SetResult(MessageResult.CANCEL);
+                    break;
+                default:
+                    tcs.SetResult(MessageResult.NONE);
+                    break;
+            }
+
             return tcs.Task;
         }
 

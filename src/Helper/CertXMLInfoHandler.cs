@@ -81,10 +81,7 @@ namespace DranoTec.Helper
 
                 //UserFullName
                 elEmail = doc.CreateElement("UserFullName");
-                // SecurityElement.Escape turns characters such as & and < into entities, and
-                // InnerText escapes again on save. So "&" is stored as "&amp;amp;" and reads back
-                // as "&amp;".
-                elEmail.InnerText = SecurityElement.Escape(certdata.UserFullName);
+                elEmail.InnerText = certdata.UserFullName;
                 elCertInfo.AppendChild(elEmail);
 
                 //userSERIALNUMBER
@@ -99,7 +96,7 @@ namespace DranoTec.Helper
 
                 //UserEmail
                 elEmail = doc.CreateElement("UserEmail");
-                elEmail.InnerText = SecurityElement.Escape(certdata.UserEmail);
+                elEmail.InnerText = certdata.UserEmail;
                 elCertInfo.AppendChild(elEmail);
 
                 //UserSN
@@ -129,7 +126,7 @@ namespace DranoTec.Helper
 
                 //UserOrg
                 elEmail = doc.CreateElement("UserOrg");
-                elEmail.InnerText = SecurityElement.Escape(certdata.UserOrg);
+                elEmail.InnerText = certdata.UserOrg;
                 elCertInfo.AppendChild(elEmail);
 
                 //TokenLabel

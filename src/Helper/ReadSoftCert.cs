@@ -51,16 +51,16 @@ namespace DranoTec.Helper
             }
             catch (Exception e)
             {
-                // Errors are told apart by their message text, so these branches depend on the
-                // exact wording of the file system and BouncyCastle exceptions.
-                if (e.Message.CaseInsensitiveContains("The system cannot find the file specified.", StringComparison.CurrentCultureIgnoreCase))
+                // A missing file is told apart by the exception's type, a wrong PIN by the wording of
+                // BouncyCastle's PKCS#12 integrity check.
+                if (e is FileNotFoundException)
                 {
                     certData.ErrCode = "202";
                     certData.ErrMsg = "System cannot find SoftCert, please configure your digital certificate in SytaLio Desktop";
 
                     log.Error("ERROR SoftCert File :" + certData.ErrCode + " - " + certData.ErrMsg);
                 }
-                else if (e.Message.CaseInsensitiveContains("Invalid MAC - file may have been tampered with!", StringComparison.CurrentCultureIgnoreCase))
+                else if (e.Message.CaseInsensitiveContains("MAC invalid - wrong password", StringComparison.CurrentCultureIgnoreCase))
                 {
                     // The PKCS#12 integrity check fails when the password is wrong, so this
                     // message is reported as an incorrect PIN.

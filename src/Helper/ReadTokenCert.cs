@@ -33,7 +33,7 @@ namespace DranoTec.Helper
             }
             catch (Exception e)
             {
-                if (string.Equals(e.Message, "Unable to load library. Error code: 0x0000007E", StringComparison.OrdinalIgnoreCase))
+                if (e.Message.StartsWith("Unable to load library", StringComparison.OrdinalIgnoreCase))
                 {
                     certDetails.ErrCode = "208";
                     certDetails.ErrMsg = "Driver not installed! Please install Token Driver";
@@ -131,8 +131,9 @@ namespace DranoTec.Helper
                         double val = System.Convert.ToDouble(tokenInfo.HardwareVersion);
                         double val2 = 7.0;
                         int cmp = val.CompareTo(val2);
-                        LabelToken = tokenInfo.Label;
-                        SerialNumberToken = tokenInfo.SerialNumber;
+                        // The certificate is read from the first slot with a token, so its label and serial are kept.
+                        LabelToken = LabelToken ?? tokenInfo.Label;
+                        SerialNumberToken = SerialNumberToken ?? tokenInfo.SerialNumber;
 
 
                         if (cmp < 0 && tokenType == "ST3/GPKI")

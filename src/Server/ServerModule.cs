@@ -179,7 +179,7 @@ namespace DranoTec.Server
                         var userID = EncryptedSignContent.UserId;
                         var Type = EncryptedSignContent.Type;
                         var OU = EncryptedSignContent.OU;
-                        string EncCertPin = null;
+                        string EncCertPin = EncryptedSignContent.EncryptedCertPin;
 
                         log.Info("Receive param userID : " + userID);
                         log.Info("Receive param Type : " + Type);
@@ -205,7 +205,7 @@ namespace DranoTec.Server
 
                         PDFStatus = sign.SignPDF(EncryptedSignContent);
 
-                        var cert = objCertXMLInfoHandler.ReadCertXML(file);
+                        var cert = objCertXMLInfoHandler.ReadCertXML(currDir + file);
 
                         if ((cert.ErrCode == "000" && cert.CertStorage.CaseInsensitiveContains("Token", StringComparison.CurrentCultureIgnoreCase)))
                         {

@@ -93,6 +93,30 @@ namespace DranoTec.getTimeStampService {
 		public string PdfHash;
 	}  
 
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("XamarinStudio", "8.3.11.1")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="https://eip.calsavex.gov.my/services")]
+    public enum getTimeStampRequestSource {
+
+    	/// <remarks/>
+    	TGATE,
+    }
+
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("XamarinStudio", "8.3.11.1")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="https://eip.calsavex.gov.my/services")]
+    public enum getTimeStampRequestEventName {
+
+    	/// <remarks/>
+    	getTimeStamp,
+    }
+
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("XamarinStudio", "8.3.11.1")]
+    public delegate void CallTimeStampWSCompletedEventHandler(object sender, CallTimeStampWSCompletedEventArgs e);
+
 
 [System.CodeDom.Compiler.GeneratedCodeAttribute("XamarinStudio", "8.3.11.1")]
 [System.Diagnostics.DebuggerStepThroughAttribute()]

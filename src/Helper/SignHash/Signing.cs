@@ -26,7 +26,7 @@ namespace DranoTec.Helper.SignHash
 
                 string orgUnit = dataDes.OU;
 
-                string pin = null;
+                string pin = dataDes.EncryptedCertPin;
 
                 string RootPath = Directory.GetCurrentDirectory();
 
