@@ -383,6 +383,14 @@ namespace WebSockets.Client
         public virtual void Dispose()
         {
             disposed = true;
+            try
+            {
+                Frames.Write(stream, WebSocketOpCode.ConnectionClose, new byte[0], true);
+            }
+            catch (Exception)
+            {
+                // the connection is already gone
+            }
             tcpClient?.Close();
         }
     }
