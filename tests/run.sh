@@ -24,6 +24,6 @@ pkcs11-tool --module /usr/lib/softhsm/libsofthsm2.so --token-label Desktop -l -p
 mono stubs/Services/bin/Debug/net48/Services.exe http://localhost:8390/ "$root/tests/revoked.txt" &
 services=$!
 trap 'kill $services' EXIT
-sleep 2
+for _ in $(seq 120); do (exec 3<>/dev/tcp/localhost/8390) 2>/dev/null && break; sleep 0.5; done
 
 mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe "$out/Tests.dll" -appdomains required "$@"
