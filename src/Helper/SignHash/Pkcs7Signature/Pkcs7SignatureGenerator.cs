@@ -23,13 +23,11 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
         private readonly Session session;
         private readonly ObjectHandle privateKeyHandle;
         private readonly byte[] signingCertificate;
-        private readonly HashAlgorithm hashAlgorithm;
         private readonly SignatureScheme signatureScheme;
 
         public Pkcs7SignatureGenerator(string libraryPath, string tokenSerial, string tokenLabel, string pin, string keyLabel, string keyId,
             HashAlgorithm hashAlgorithm, SignatureScheme signatureScheme, string algo)
         {
-            this.hashAlgorithm = hashAlgorithm;
             this.signatureScheme = signatureScheme;
 
             pkcs11 = new Pkcs11(libraryPath, AppType.MultiThreaded);
@@ -93,7 +91,7 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
         /// </summary>
         public byte[] GenerateSignature(byte[] data, bool detached, X509Certificate signingCertificate, ICollection<X509Certificate> certPath, DateTime signingTime)
         {
-            string hashOid = OID.SHA256;
+            string hashOid = OID.SHA256; // HashAlgorithm.SHA256, the only one
             byte[] digest = DigestUtilities.CalculateDigest(hashOid, data);
 
             Asn1EncodableVector attributes = new Asn1EncodableVector();
