@@ -120,7 +120,7 @@ namespace DranoTec
 						log.Error("Error Read Softcert" + CardDetails.ErrMsg);
 					}
 				}
-				else if (FilePath == null && this.SoftCertPin.StringValue == "")
+				else if (FilePath == null)
 				{
 					NSAlert alert = new NSAlert()
 					{

@@ -22,6 +22,19 @@ namespace Nancy
         public string ContentType { get; internal set; }
         public string Body { get; internal set; }
         public NameValueCollection Form { get; internal set; }
+        public RequestHeaders Headers { get; internal set; }
+    }
+
+    public class RequestHeaders
+    {
+        private readonly NameValueCollection headers;
+
+        internal RequestHeaders(NameValueCollection headers)
+        {
+            this.headers = headers;
+        }
+
+        public IEnumerable<string> this[string name] => headers.GetValues(name) ?? new string[0];
     }
 
     public class Response
@@ -187,6 +200,7 @@ namespace Nancy.Hosting.Self
                 Path = http.Request.Url.AbsolutePath,
                 ContentType = http.Request.ContentType,
                 Body = body,
+                Headers = new RequestHeaders(http.Request.Headers),
                 Form = (http.Request.ContentType ?? "").Contains("application/x-www-form-urlencoded") ? HttpUtility.ParseQueryString(body) : new NameValueCollection()
             };
             var context = new NancyContext { Request = request, Response = new Response { StatusCode = 404, Contents = "" } };

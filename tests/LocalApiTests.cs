@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -17,17 +18,27 @@ namespace DranoTec.Tests
 {
     public class LocalApiTests
     {
-        /// <summary>Posts one form field to the running agent, as a web page does.</summary>
-        private static JObject Post(string path, string field, string value)
+        private static readonly string AllowedOrigin = ConfigurationManager.AppSettings.Get("AllowedOrigins").Split(',')[0];
+
+        /// <summary>Posts one form field to the running agent, as a web page of the given origin does.</summary>
+        private static HttpResponseMessage Send(string path, string field, string value, string origin)
         {
             Setup.StartAgent();
             using (var client = new HttpClient())
             {
-                var form = new FormUrlEncodedContent(new Dictionary<string, string> { { field, value } });
-                HttpResponseMessage response = client.PostAsync("http://localhost:8888" + path, form).Result;
-                Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
-                return JObject.Parse(response.Content.ReadAsStringAsync().Result);
+                var request = new HttpRequestMessage(HttpMethod.Post, "http://localhost:8888" + path);
+                request.Content = new FormUrlEncodedContent(new Dictionary<string, string> { { field, value } });
+                request.Headers.Add("Origin", origin);
+                return client.SendAsync(request).Result;
             }
+        }
+
+        /// <summary>Posts as a web page of an allowed origin, which may read the answer.</summary>
+        private static JObject Post(string path, string field, string value)
+        {
+            HttpResponseMessage response = Send(path, field, value, AllowedOrigin);
+            Assert.Equal(AllowedOrigin, response.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            return JObject.Parse(response.Content.ReadAsStringAsync().Result);
         }
 
         private static string Auth(string ic, string pin)
@@ -56,6 +67,17 @@ namespace DranoTec.Tests
         }
 
         [Fact]
+        public void AWebPageOfAnotherOriginMayNotReadTheAnswer()
+        {
+            Setup.ConfigureSoftCert();
+
+            HttpResponseMessage response = Send("/GetCert", "ic", "\"" + Setup.SoftId + "\"", "http://other.example");
+
+            Assert.Equal("000", (string)JObject.Parse(response.Content.ReadAsStringAsync().Result)["ErrCode"]);
+            Assert.False(response.Headers.Contains("Access-Control-Allow-Origin"));
+        }
+
+        [Fact]
         public void AuthenticateChecksPinAndIdOfTheSoftCertificate()
         {
             Setup.ConfigureSoftCert();
@@ -69,6 +91,13 @@ namespace DranoTec.Tests
             Setup.ConfigureSoftCert();
             Assert.Equal("AUT1008", (string)Post("/authenticate", "auth", Auth(Setup.SoftId, "wrong-pin"))["ErrCode"]);
             Assert.Equal("AUT1003", (string)Post("/authenticate", "auth", Auth("770707075555", Setup.SoftPin))["ErrCode"]);
+            // A short part of the subject name is no ID.
+            Assert.Equal("AUT1003", (string)Post("/authenticate", "auth", Auth("Soft", Setup.SoftPin))["ErrCode"]);
+
+            // The verifier reports a certificate that is not yet valid as "Invalid".
+            string notYetValid = Setup.SoftCert("future", DateTime.UtcNow.AddYears(1), DateTime.UtcNow.AddYears(2), 0x1003);
+            Assert.Equal("INVALID", new ReadSoftCert().GetSoftCert("SafeNet", notYetValid, Setup.SoftPin).CertStatus);
+            Assert.Equal("CVS1003", (string)Post("/authenticate", "auth", Auth(Setup.SoftId, Setup.SoftPin))["ErrCode"]);
 
             File.Delete(Setup.CertXml);
             Assert.Equal("AUT1010", (string)Post("/authenticate", "auth", Auth(Setup.SoftId, Setup.SoftPin))["ErrCode"]);
@@ -125,6 +154,38 @@ namespace DranoTec.Tests
             request.EncryptedCertPin = new TryClass().encrypt(Setup.SoftPin);
 
             Assert.Equal("111", new Signing().SignPDF(request).ErrCode);
+
+            RequestSign otherOu = Setup.Request(Setup.SoftId, Setup.Hash("first"));
+            otherOu.OU = "Other";
+            otherOu.EncryptedCertPin = new TryClass().encrypt(Setup.SoftPin);
+            Assert.Equal("111", new Signing().SignPDF(otherOu).ErrCode);
+        }
+
+        [Fact]
+        public void SignPdfSignsWithTheCertificatesKeyTypeWhateverItsIssuerSignedWith()
+        {
+            string hash = Setup.Hash("first");
+
+            // A soft certificate for an EC key, issued by an RSA key: ECDSA over the hash.
+            Assert.Equal("000", Setup.ConfigureEcSoftCert().ErrCode);
+            RequestSign request = Setup.Request(Setup.SoftId, hash);
+            request.EncryptedCertPin = new TryClass().encrypt(Setup.SoftPin);
+            ResponseListed soft = new Signing().SignPDF(request).PDFList.Single();
+            Assert.Equal("000", soft.SigErrCode);
+            ISigner verifier = SignerUtilities.GetSigner("NONEwithECDSA");
+            verifier.Init(false, DotNetUtilities.FromX509Certificate(Setup.ConfiguredCertificate()).GetPublicKey());
+            verifier.BlockUpdate(Convert.FromBase64String(hash), 0, 32);
+            Assert.True(verifier.VerifySignature(Convert.FromBase64String(soft.SignatureData)));
+
+            // The token's EC key (CKA_ID 02), whose certificate the token's RSA key issued (tests/run.sh).
+            Setup.ConfigureToken();
+            var handler = new CertXMLInfoHandler();
+            CertDetails configured = handler.ReadCertXML(Setup.CertXml);
+            configured.CertData = Convert.ToBase64String(File.ReadAllBytes("token-ec-cert.der"));
+            handler.WriteCertXML(Setup.CertXml, configured);
+            PDFInfo token = new SignHashToken().SignPDF(Setup.Request(Setup.TokenId, hash), Setup.TokenType, Setup.TokenPin);
+            Assert.Equal("000", token.PDFList.Single().SigErrCode);
+            Assert.Equal("EC", token.PvtKeyAlgo);
         }
     }
 }

@@ -70,6 +70,8 @@ namespace DranoTec.Tests
         {
             Assert.Equal("202", new ReadTokenCert().GetTokenCert("Token", Setup.TokenType, "000000").ErrCode);
             Assert.Equal("201", new ReadTokenCert().GetTokenCert("Token", "Unknown", Setup.TokenPin).ErrCode);
+            // A token type without a library setting
+            Assert.Equal("207", new ReadTokenCert().GetTokenCert("Token", "GPKI", Setup.TokenPin).ErrCode);
 
             // Where the working directory holds no token library, no token is found.
             string programDirectory = Directory.GetCurrentDirectory();

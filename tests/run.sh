@@ -19,6 +19,12 @@ openssl x509 -in "$out/token-cert.pem" -outform der -out "$out/token-cert.der"
 softhsm2-util --import "$out/token-key.pem" --token Desktop --label signing --id 01 --pin 123456
 pkcs11-tool --module /usr/lib/softhsm/libsofthsm2.so --token-label Desktop -l -p 123456 \
   --write-object "$out/token-cert.der" --type cert --id 01 --label signing
+# An EC key (CKA_ID 02, no certificate object) whose certificate the RSA key above issued: the tests put it
+# into the CertInfo XML themselves.
+openssl genpkey -algorithm EC -pkeyopt ec_paramgen_curve:P-256 -out "$out/token-ec-key.pem"
+openssl req -new -key "$out/token-ec-key.pem" -subj "/serialNumber=880202025555/CN=Token User/OU=Signing/O=Example Org" |
+  openssl x509 -req -CA "$out/token-cert.pem" -CAkey "$out/token-key.pem" -set_serial 2 -days 365 -outform der -out "$out/token-ec-cert.der"
+softhsm2-util --import "$out/token-ec-key.pem" --token Desktop --label ec-signing --id 02 --pin 123456
 
 # The verifier and timestamp services, at the URLs of src/app.config.
 mono stubs/Services/bin/Debug/net48/Services.exe http://localhost:8390/ "$root/tests/revoked.txt" &

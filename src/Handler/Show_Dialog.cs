@@ -52,7 +52,7 @@ namespace DranoTec.Handler
             var result = alert.RunModal();
 
             Console.WriteLine("Alert Result: {0}, Suppress: {1}", result, alert.SuppressionButton.State == NSCellStateValue.On);
-            Console.WriteLine("Alert Get Pin: {0}", pin_input.StringValue);
+            Console.WriteLine("Alert Get Pin length: {0}", pin_input.StringValue.Length);
 
             switch (result)
             {

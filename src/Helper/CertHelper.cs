@@ -50,8 +50,7 @@ namespace DranoTec.Helper
                 string[] subjData = subjectdn.Split(',');
                 string mailData = null;
 
-                // A DN with no comma yields nothing. gpki_cn then stays null and the ToUpper below
-                // throws.
+                // A DN with no comma yields nothing. gpki_cn then stays null, and so does the full name.
                 if (subjData.Length > 1)
                 {
                     for (int s = 0; s < subjData.Length; s++)
@@ -99,8 +98,8 @@ namespace DranoTec.Helper
             certData.UserCountry = gpki_c;
             certData.UserSN = gpki_surname;
             certData.userSERIALNUMBER = gpki_serialnumber;
-            // Throws NullReferenceException when the DN has no CN.
-            certData.UserFullName = gpki_cn.ToUpper();
+            // Null when the DN has no CN.
+            certData.UserFullName = gpki_cn?.ToUpper();
 
             log.Info("gpki_c :" + gpki_c);
             log.Info("gpki_surname :" + gpki_surname);
@@ -196,8 +195,8 @@ namespace DranoTec.Helper
 
             certData.userSERIALNUMBER = ecourt_SERIALNUMBER;
             certData.UserEmail = ecourt_E;
-            // Throws when no CN was found.
-            certData.UserFullName = ecourt_CN.ToUpper();
+            // Null when no CN was found.
+            certData.UserFullName = ecourt_CN?.ToUpper();
 
             // OU and O are joined with a hyphen. A missing part becomes empty, for example OU null
             // and O "X" give "-X".
@@ -207,7 +206,7 @@ namespace DranoTec.Helper
 
             log.Info("ecourt_SERIALNUMBER :" + ecourt_SERIALNUMBER);
             log.Info("ecourt_E :" + ecourt_E);
-            log.Info("ecourt_CN :" + ecourt_CN.ToUpper());
+            log.Info("ecourt_CN :" + ecourt_CN?.ToUpper());
             log.Info("ecourt_OU :" + ecourt_OU);
             log.Info("ecourt_O :" + ecourt_O);
 
@@ -288,8 +287,8 @@ namespace DranoTec.Helper
 
             certData.UserEmail = mykeyEmail;
             certData.userSERIALNUMBER = mykey_SERIALNUMBER;
-            // Throws when no CN was found.
-            certData.UserFullName = mykeyCN.ToUpper();
+            // Null when no CN was found.
+            certData.UserFullName = mykeyCN?.ToUpper();
             certData.UserCountry = mykeyC;
 
             log.Info("MykeyCert_E :" + mykeyEmail);
@@ -319,7 +318,7 @@ namespace DranoTec.Helper
             string ecourt_O = null;
 
             // Same parsing as ECourtCert: the first match per key, components without exactly one
-            // '=' skipped, and a throw when CN is missing.
+            // '=' skipped, and no full name when CN is missing.
             for (int j = 0; j < mykey.Length; j++)
             {
 
@@ -385,7 +384,7 @@ namespace DranoTec.Helper
 
             certData.userSERIALNUMBER = ecourt_SERIALNUMBER;
             certData.UserEmail = ecourt_E;
-            certData.UserFullName = ecourt_CN.ToUpper();
+            certData.UserFullName = ecourt_CN?.ToUpper();
 
             // Same OU-O join as ECourtCert, so a missing OU yields a leading hyphen.
             certData.UserOrg = ecourt_OU + "-" + ecourt_O;
@@ -394,7 +393,7 @@ namespace DranoTec.Helper
 
             log.Info("ecourt_SERIALNUMBER :" + ecourt_SERIALNUMBER);
             log.Info("ecourt_E :" + ecourt_E);
-            log.Info("ecourt_CN :" + ecourt_CN.ToUpper());
+            log.Info("ecourt_CN :" + ecourt_CN?.ToUpper());
             log.Info("ecourt_OU :" + ecourt_OU);
             log.Info("ecourt_O :" + ecourt_O);
 

@@ -126,7 +126,11 @@ namespace DranoTec.Helper
 			/* Directly from FileStream to Store*/
 			//start
 
-			Pkcs12Store store = new Pkcs12Store (new FileStream (certPath, FileMode.Open, FileAccess.Read), pin.ToCharArray());
+			Pkcs12Store store;
+			using (FileStream certStream = new FileStream (certPath, FileMode.Open, FileAccess.Read))
+			{
+				store = new Pkcs12Store (certStream, pin.ToCharArray());
+			}
 			string nameHolder = string.Empty;
 
 			// The first alias with a private key wins. If there is none, nameHolder stays empty.
@@ -152,6 +156,7 @@ namespace DranoTec.Helper
 				x509Store.Open(OpenFlags.ReadWrite);
 
 				x509Store.Add(x509cert);
+				x509Store.Close();
 
 				log.Info("\r\n************* User Certificate Detail P12 Format ***********************\r\n");
 
@@ -226,14 +231,13 @@ namespace DranoTec.Helper
 		                 string certIssuer = null;
 
 		                 // The issuer DN is split on every comma and equals sign, and the loop
-		                 // stops at the first CN. A component without '=' makes parts[1] throw,
-		                 // which ends up as code 206.
+		                 // stops at the first CN. A component without '=' has no value.
 		                 for (int s = 0; s < subjData.Length; s++)
 		                 {
 
 		                     var parts = subjData[s].Split('=');
 		                     var key = parts[0].ToString().Trim().ToUpper();
-		                     certIssuer = parts[1].ToString().Trim();
+		                     certIssuer = parts.Length > 1 ? parts[1].ToString().Trim() : null;
 
 		                     if (key == "CN")
 		                     {

@@ -58,6 +58,7 @@ namespace DranoTec.Helper
             {
                 status.ErrCode = "-100";
                 status.ErrMsg = e.Message;
+                return status;
             }
             status.ErrCode = "205";
             status.ErrMsg = "Token Not Found";

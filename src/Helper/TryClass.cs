@@ -1,5 +1,6 @@
 using log4net;
 using System;
+using System.Configuration;
 using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -10,8 +11,8 @@ namespace DranoTec.Helper
     public class TryClass
     {
         private static readonly ILog log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-        private static string key = "YOUR_AES_KEY_16B";
-        private static string initVector = "YOUR_AES_IV_16B_";
+        private static string key => ConfigurationManager.AppSettings.Get("pinKey");
+        private static string initVector => ConfigurationManager.AppSettings.Get("pinInitVector");
 
         private static System.Security.Cryptography.AesManaged CreateAes()
         {

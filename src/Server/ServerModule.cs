@@ -39,12 +39,16 @@ namespace DranoTec.Server
         {
             try
             {
-                // Add the headers to every response that comes out
+                // Add the headers to every response for a web page of the origins in the setting AllowedOrigins
                 this.After.AddItemToEndOfPipeline((ctx) =>
                 {
-                    ctx.Response.WithHeader("Access-Control-Allow-Origin", "*")
-                       .WithHeader("Access-Control-Allow-Methods", "POST,GET")
-                       .WithHeader("Access-Control-Allow-Headers", "Accept, Origin, Content-type");
+                    string origin = ctx.Request.Headers["Origin"].FirstOrDefault();
+                    if (origin != null && ConfigurationManager.AppSettings.Get("AllowedOrigins").Split(',').Contains(origin))
+                    {
+                        ctx.Response.WithHeader("Access-Control-Allow-Origin", origin)
+                           .WithHeader("Access-Control-Allow-Methods", "POST,GET")
+                           .WithHeader("Access-Control-Allow-Headers", "Accept, Origin, Content-type");
+                    }
                 });
 
 
@@ -80,7 +84,7 @@ namespace DranoTec.Server
                             statusInfo.ErrMsg = "Success";
                             statusInfo.CertData = certdata;
                         }
-                        else if (cert.ErrCode == "000" && (cert.userSERIALNUMBER != fixUserID || cert.UserSN != fixUserID))
+                        else if (cert.ErrCode == "000" && cert.CertData != null && (cert.userSERIALNUMBER != fixUserID || cert.UserSN != fixUserID))
                         {
                             var certdata = cert.CertData;
                             var x509 = new X509Certificate2(Convert.FromBase64String(certdata));
@@ -186,7 +190,7 @@ namespace DranoTec.Server
                         log.Info("Receive param OU : " + OU);
                         log.Info("Receive param EncryptedCertPin : " + EncCertPin);
 
-                        if (userID == "" || OU == "")
+                        if (string.IsNullOrEmpty(userID) || string.IsNullOrEmpty(OU))
                         {
                             statusOut.ErrCode = "SGH3001";
                             statusOut.ErrMsg = "Missing required parameter";
@@ -459,14 +463,14 @@ namespace DranoTec.Server
 
                             // Check ic cert matched cert.
                             if (x509.ErrCode == "000" && (x509.userSERIALNUMBER == userID || x509.UserSN == userID)
-                                && x509.CertStatus.CaseInsensitiveContains("valid", StringComparison.CurrentCultureIgnoreCase))
+                                && x509.CertStatus.Equals("valid", StringComparison.CurrentCultureIgnoreCase))
                             {
                                 statusInfo.ErrCode = "000";
                                 statusInfo.ErrMsg = "Success";
                                 log.Info("Authentication : " + statusInfo.ErrCode + " - " + statusInfo.ErrMsg);
                             }
                             else if (x509.ErrCode == "000" && (x509.userSERIALNUMBER != userID || x509.UserSN != userID)
-                                && x509.CertStatus.CaseInsensitiveContains("valid", StringComparison.CurrentCultureIgnoreCase))
+                                && x509.CertStatus.Equals("valid", StringComparison.CurrentCultureIgnoreCase))
                             {
                                 if (x509.SubjectDN.Contains(userID).Equals(true) && userID.Length >=10)
                                 {
@@ -541,19 +545,19 @@ namespace DranoTec.Server
 
                             // Check ic cert matched cert.
                             if (x509.ErrCode == "000" && (x509.userSERIALNUMBER == userID || x509.UserSN == userID)
-                                && x509.CertStatus.CaseInsensitiveContains("valid", StringComparison.CurrentCultureIgnoreCase))
+                                && x509.CertStatus.Equals("valid", StringComparison.CurrentCultureIgnoreCase))
                             {
                                 statusInfo.ErrCode = "000";
                                 statusInfo.ErrMsg = "Success";
                                 log.Info("Authenticate & " + x509.ErrMsg);
                             }
                             else if (x509.ErrCode == "000" && (x509.userSERIALNUMBER != userID || x509.UserSN != userID)
-                                && x509.CertStatus.CaseInsensitiveContains("valid", StringComparison.CurrentCultureIgnoreCase))
+                                && x509.CertStatus.Equals("valid", StringComparison.CurrentCultureIgnoreCase))
                             {
                                 log.Info("Try to find ID " + userID + "from SubjectDN");
                                 log.Info("SubjectDN : " + x509.SubjectDN);
 
-                                if (x509.SubjectDN.Contains(userID).Equals(true))
+                                if (x509.SubjectDN.Contains(userID).Equals(true) && userID.Length >= 10)
                                 {
                                     statusInfo.ErrCode = "000";
                                     statusInfo.ErrMsg = "Success";
@@ -647,7 +651,7 @@ namespace DranoTec.Server
                 alert.AccessoryView = input;
                 alert.Layout();
 
-                Console.WriteLine($"Alert Get Pin: {input.StringValue}");
+                Console.WriteLine($"Alert Get Pin length: {input.StringValue.Length}");
                 pin = input.StringValue;
             });
             return pin;

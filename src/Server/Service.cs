@@ -50,7 +50,7 @@ namespace DranoTec.Server
 		/// </summary>
 		private static void Client_TextFrame(object sender, TextFrameEventArgs e)
 		{
-			log.Info("Client: {0}" + e.Text);
+			log.InfoFormat("Client: {0}", e.Text);
 			((ChatWebSocketClient)sender).Dispose();
 		}
 
@@ -105,7 +105,7 @@ namespace DranoTec.Server
 				if (!Directory.Exists(filesPath))
 				{
 					string assemblyFolder = AppDomain.CurrentDomain.BaseDirectory;
-					log.Error("Webroot folder {0} not found. Using application base directory: {1}");
+					log.ErrorFormat("Webroot folder {0} not found. Using application base directory: {1}", filesPath, assemblyFolder);
 					filesPath = assemblyFolder;
 				}
 

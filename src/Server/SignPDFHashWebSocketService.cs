@@ -52,7 +52,7 @@ namespace DranoTec.Server
                 Pin = signObj.Pin;
                 var PDFList = signObj.PDFList;
 
-                if (UserID == "" || OU == "" || Pin == "" || Pin == null)
+                if (string.IsNullOrEmpty(UserID) || string.IsNullOrEmpty(OU) || Pin == "" || Pin == null)
                 {
                     result.ErrCode = "SGH3001";
                     result.ErrMsg = "Missing required parameter UserID, EfsID or Pin";

@@ -40,10 +40,10 @@ namespace DranoTec.Helper.SignHash
 
             if (!isValid)
             {
-                log.Error("ERROR Validate Parameter :" + PDFInfo.ErrCode + " - " + PDFInfo.ErrMsg);
-
                 PDFInfo.ErrCode = error_base.ToString();
                 PDFInfo.ErrMsg = "missing required parameter";
+
+                log.Error("ERROR Validate Parameter :" + PDFInfo.ErrCode + " - " + PDFInfo.ErrMsg);
 
                 return PDFInfo;
             }
@@ -164,7 +164,7 @@ namespace DranoTec.Helper.SignHash
 
                 AsymmetricKeyParameter pubKey = x509.GetPublicKey();
 
-                string signAlgo = x509.SigAlgName;
+                string signAlgo = pubKey is Org.BouncyCastle.Crypto.Parameters.ECPublicKeyParameters ? "EC" : "RSA";
 
                 string pvtKeyAlgo = null;
 
@@ -194,7 +194,12 @@ namespace DranoTec.Helper.SignHash
 
                     StatusInfo timeStamp = WSClient.GetTimeStamp(item.PdfHash); // call api
 
-                    log.Info("GetTimeStamp call status: " + sigStatus.ErrCode + "-" + sigStatus.ErrMsg);
+                    log.Info("GetTimeStamp call status: " + timeStamp.ErrCode + "-" + timeStamp.ErrMsg);
+
+                    if (timeStamp.ErrCode != "000")
+                    {
+                        timeStamp.ErrMsg = null;
+                    }
 
                     signedHash = this.signed_hash(item.PdfHash, pk, signAlgo);
 
@@ -202,11 +207,19 @@ namespace DranoTec.Helper.SignHash
                     {
                         sigStatus = this.verifySignature(signedHash.SignedHash, signAlgo, item, pubKey);
 
+                        pvtKeyAlgo = sigStatus.PvtKeyAlgo;
+
                         if (sigStatus.isValid)
                         {
                             sigStatus.ErrCode = "000";
 
                             sigStatus.ErrMsg = "Signature is valid";
+                        }
+                        else
+                        {
+                            sigStatus.ErrCode = "100";
+
+                            sigStatus.ErrMsg = sigStatus.ErrMsg ?? "Verify Signature failed";
                         }
                     }
                     else

@@ -171,118 +171,124 @@ namespace DranoTec.Helper.SignHash
                 }
 
                 // Create factory used for object creation
-                Pkcs11 pkcs11 = new Pkcs11(pkcsLibrary, AppType.MultiThreaded);
-                // Open PKCS#11 session
-                Slot slot = pkcs11.GetSlotList(SlotsType.WithOrWithoutTokenPresent)[0];
-                using (Session session = slot.OpenSession(SessionType.ReadWrite))
+                using (Pkcs11 pkcs11 = new Pkcs11(pkcsLibrary, AppType.MultiThreaded))
                 {
-                    // Login as normal user
-                    session.Login(CKU.CKU_USER, pin);
-
-                    log.Info("GetSessionInfo : " + session.GetSessionInfo().SessionFlags);
-                    log.Info("GetSessionInfoSlotId : " + session.GetSessionInfo().SlotId);
-                    log.Info("GetSessionInfoState : " + session.GetSessionInfo().State);
-                    log.Info("pkcsLibraryPath : " + pkcsLibrary);
-                    log.Info("TokenSerialNumber : " + certDetails.TokenSerialNumber);
-                    log.Info("Length : " + pin.Length.ToString());
-                    log.Info("CkaLabel : " + certDetails.CkaLabel);
-                    log.Info("CkaID : " + certDetails.CkaID);
-
-                    List<ObjectAttribute> searchTemplate = new List<ObjectAttribute>();
-                    searchTemplate.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY));
-                    searchTemplate.Add(new ObjectAttribute(CKA.CKA_KEY_TYPE, CKK.CKK_RSA));
-                    List<ObjectHandle> foundPrivateKeys = session.FindAllObjects(searchTemplate);
-
-                    log.Info("foundPrivateKeys.Count : " + foundPrivateKeys.Count);
-
-                    if (foundPrivateKeys == null || foundPrivateKeys.Count != 1)
+                    // Open PKCS#11 session
+                    Slot slot = pkcs11.GetSlotList(SlotsType.WithOrWithoutTokenPresent)[0];
+                    using (Session session = slot.OpenSession(SessionType.ReadWrite))
                     {
-                        objPDF.ErrCode = (currErrCnt + 4).ToString();
-                        objPDF.ErrMsg = "Unable to find/identify private key";
-                        log.Error(objPDF.ErrCode + " - " + objPDF.ErrMsg);
-                        return objPDF;
-                    }
-                    ObjectHandle privateKeyHandle = foundPrivateKeys[0];
+                        // Login as normal user
+                        session.Login(CKU.CKU_USER, pin);
 
-                    X509Certificate certificate = DotNetUtilities.FromX509Certificate(new X509Certificate2(System.Convert.FromBase64String(certDetails.CertData)));
-                    AsymmetricKeyParameter pubKey = certificate.GetPublicKey();
+                        log.Info("GetSessionInfo : " + session.GetSessionInfo().SessionFlags);
+                        log.Info("GetSessionInfoSlotId : " + session.GetSessionInfo().SlotId);
+                        log.Info("GetSessionInfoState : " + session.GetSessionInfo().State);
+                        log.Info("pkcsLibraryPath : " + pkcsLibrary);
+                        log.Info("TokenSerialNumber : " + certDetails.TokenSerialNumber);
+                        log.Info("Length : " + pin.Length.ToString());
+                        log.Info("CkaLabel : " + certDetails.CkaLabel);
+                        log.Info("CkaID : " + certDetails.CkaID);
 
-                    string sig_algo = certificate.SigAlgName;
-                    string PvtKeyAlgo = null;
+                        X509Certificate certificate = DotNetUtilities.FromX509Certificate(new X509Certificate2(System.Convert.FromBase64String(certDetails.CertData)));
+                        AsymmetricKeyParameter pubKey = certificate.GetPublicKey();
 
-                    string respStatus = null;
+                        List<ObjectAttribute> searchTemplate = new List<ObjectAttribute>();
+                        searchTemplate.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY));
+                        searchTemplate.Add(new ObjectAttribute(CKA.CKA_KEY_TYPE, pubKey is ECPublicKeyParameters ? CKK.CKK_EC : CKK.CKK_RSA));
+                        List<ObjectHandle> foundPrivateKeys = session.FindAllObjects(searchTemplate);
 
-                    string userId = hash.UserId;
-                    List<Listed> listhash = hash.PDFList;
-                    StatusInfo statusHash = new StatusInfo();
+                        log.Info("foundPrivateKeys.Count : " + foundPrivateKeys.Count);
 
-                    Responses resp = new Responses();
-                    resp.SignatureList = new List<ResponseListed>();
-                    int count = 0;
-
-                    //Loop Set Of PDF Hash
-                    foreach (Listed itemToSignHash in listhash)
-                    {
-                        log.Info("itemToSignHash : " + itemToSignHash.PdfHash);
-                        byte[] signature = null;
-                        Mechanism mechanisms = null;
-
-                        GetTimeStampWSClient getTS = new GetTimeStampWSClient();
-                        StatusInfo tsStatus = getTS.GetTimeStamp(itemToSignHash.PdfHash); //get timestamp
-                        log.Info("GetTimeStamp call status: " + statusHash.ErrCode + " => " + statusHash.ErrMsg);
-
-                        sout = SignHash(session, mechanisms, privateKeyHandle, sig_algo, itemToSignHash); //send bulk to sign by loop
-
-                        if (sout.ErrCode == "000")
+                        if (foundPrivateKeys == null || foundPrivateKeys.Count != 1)
                         {
+                            objPDF.ErrCode = (currErrCnt + 4).ToString();
+                            objPDF.ErrMsg = "Unable to find/identify private key";
+                            log.Error(objPDF.ErrCode + " - " + objPDF.ErrMsg);
+                            return objPDF;
+                        }
+                        ObjectHandle privateKeyHandle = foundPrivateKeys[0];
 
-                            signature = Convert.FromBase64String(sout.SignedHash);
+                        string sig_algo = pubKey is ECPublicKeyParameters ? "ECDSA" : "RSA";
+                        string PvtKeyAlgo = null;
 
-                            statusHash = verifySignature(sout.sig_algo, pubKey, sout.hash_byte, signature); //validate signature
+                        string respStatus = null;
 
-                            if (statusHash.isValid == true)
+                        string userId = hash.UserId;
+                        List<Listed> listhash = hash.PDFList;
+                        StatusInfo statusHash = new StatusInfo();
+
+                        Responses resp = new Responses();
+                        resp.SignatureList = new List<ResponseListed>();
+                        int count = 0;
+
+                        //Loop Set Of PDF Hash
+                        foreach (Listed itemToSignHash in listhash)
+                        {
+                            log.Info("itemToSignHash : " + itemToSignHash.PdfHash);
+                            byte[] signature = null;
+                            Mechanism mechanisms = null;
+
+                            GetTimeStampWSClient getTS = new GetTimeStampWSClient();
+                            StatusInfo tsStatus = getTS.GetTimeStamp(itemToSignHash.PdfHash); //get timestamp
+                            log.Info("GetTimeStamp call status: " + tsStatus.ErrCode + " => " + tsStatus.ErrMsg);
+                            if (tsStatus.ErrCode != "000")
                             {
-                                statusHash.ErrCode = "000";
-                                statusHash.ErrMsg = "Signature is valid";
+                                tsStatus.ErrMsg = null;
+                            }
+
+                            sout = SignHash(session, mechanisms, privateKeyHandle, sig_algo, itemToSignHash); //send bulk to sign by loop
+
+                            if (sout.ErrCode == "000")
+                            {
+                                PvtKeyAlgo = sout.PvtKeyAlgo;
+                                signature = Convert.FromBase64String(sout.SignedHash);
+
+                                statusHash = verifySignature(sout.sig_algo, pubKey, sout.hash_byte, signature); //validate signature
+
+                                if (statusHash.isValid == true)
+                                {
+                                    statusHash.ErrCode = "000";
+                                    statusHash.ErrMsg = "Signature is valid";
+                                }
+                                else
+                                {
+                                    statusHash.ErrCode = "100";
+                                    statusHash.ErrMsg = statusHash.ErrMsg ?? "Verify Signature failed"; //invalid signature
+                                    sout.SignedHash = null;
+                                    tsStatus.ErrMsg = null;
+                                }
                             }
                             else
                             {
                                 statusHash.ErrCode = "100";
-                                statusHash.ErrMsg = sout.ErrMsg; //invalid signature
+                                statusHash.ErrMsg = sout.ErrMsg; // signing failed
                                 sout.SignedHash = null;
                                 tsStatus.ErrMsg = null;
                             }
-                        }
-                        else
-                        {
-                            statusHash.ErrCode = "100";
-                            statusHash.ErrMsg = sout.ErrMsg; // signing failed
-                            sout.SignedHash = null;
-                            tsStatus.ErrMsg = null;
-                        }
 
-                        resp.SignatureList.Insert(count, new ResponseListed()
-                        {
-                            SigErrCode = statusHash.ErrCode,
-                            SigErrMsg = statusHash.ErrMsg,
-                            PdfRef = itemToSignHash.PdfRef,
-                            SignatureData = sout.SignedHash,
-                            SigTimestamp = tsStatus.ErrMsg
-                        });
+                            resp.SignatureList.Insert(count, new ResponseListed()
+                            {
+                                SigErrCode = statusHash.ErrCode,
+                                SigErrMsg = statusHash.ErrMsg,
+                                PdfRef = itemToSignHash.PdfRef,
+                                SignatureData = sout.SignedHash,
+                                SigTimestamp = tsStatus.ErrMsg
+                            });
 
-                        count++;
-                    } //end Set Of PDF Hash loop
+                            count++;
+                        } //end Set Of PDF Hash loop
 
-                    respStatus = "Desktop Signing Success";
+                        respStatus = "Desktop Signing Success";
 
-                    objPDF.ErrCode = "000";
-                    objPDF.ErrMsg = respStatus;
-                    objPDF.PvtKeyAlgo = PvtKeyAlgo;
-                    objPDF.PDFList = resp.SignatureList;
+                        objPDF.ErrCode = "000";
+                        objPDF.ErrMsg = respStatus;
+                        objPDF.PvtKeyAlgo = PvtKeyAlgo;
+                        objPDF.PDFList = resp.SignatureList;
 
-                    log.Info(respStatus);
-                    log.Info("Signed Hash using Softcert : " + objPDF.ErrCode + " - " + objPDF.ErrMsg + " - List Count : " + objPDF.PDFList.Count);
-                } //END SESSION
+                        log.Info(respStatus);
+                        log.Info("Signed Hash using Softcert : " + objPDF.ErrCode + " - " + objPDF.ErrMsg + " - List Count : " + objPDF.PDFList.Count);
+                    } //END SESSION
+                }
 
                 log.Info("##### END Sign Hash using Token #####");
 
@@ -351,6 +357,12 @@ namespace DranoTec.Helper.SignHash
 
             try
             {
+                if (sig_algo == "NONEwithECDSA")
+                {
+                    // The token answers r || s; the verifier takes ECDSA-Sig-Value ::= SEQUENCE { r INTEGER, s INTEGER }.
+                    int half = signature.Length / 2;
+                    signature = new DerSequence(new DerInteger(new BigInteger(1, signature, 0, half)), new DerInteger(new BigInteger(1, signature, half, half))).GetDerEncoded();
+                }
                 ISigner signature2 = SignerUtilities.GetSigner(sig_algo);
                 signature2.Init(false, pubKey);
                 signature2.BlockUpdate(hash_byte, 0, hash_byte.Length);

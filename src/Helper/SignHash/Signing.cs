@@ -51,6 +51,7 @@ namespace DranoTec.Helper.SignHash
                 else
                 {
                     orgUnit = "";
+                    ouStr2 = false;
 
                     log.Info("OU is null");
                 }
@@ -135,7 +136,7 @@ namespace DranoTec.Helper.SignHash
                 {
                     if (cert.userSERIALNUMBER == userId || cert.UserSN == userId && userIdMatch.Equals(true) && userId.Length >= 10)
                     {
-                        if (cert.UserOU != orgUnit || ouStr2.Equals(false))
+                        if (!cert.SubjectDN.Replace(" ", "").Contains("OU="))
                         {
                             log.Info("Request userID equal to Current cert userID");
 

@@ -72,7 +72,7 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
                     }
                 }
                 AsymmetricKeyParameter privateKey = store.GetKey(keyAlias).Key;
-                string algo = DotNetUtilities.FromX509Certificate(new X509Certificate2(Convert.FromBase64String(certity.CertData))).SigAlgName;
+                string algo = DotNetUtilities.FromX509Certificate(new X509Certificate2(Convert.FromBase64String(certity.CertData))).GetPublicKey() is Org.BouncyCastle.Crypto.Parameters.ECPublicKeyParameters ? "EC" : "RSA";
                 log.Info("Signature Algorithm : " + algo);
 
                 List<ResponseListed> signatureList = new List<ResponseListed>();

@@ -166,15 +166,15 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
                 #endregion
 
                 #region defined signature alogo
-                // The check order matters: a name that contains both "RSA" and "EC" (for example
-                // one containing "ECDSA" as well as "RSA") is treated as RSA.
-                if (certity.SigAlgo.Contains("RSA"))
+                // The scheme follows the certificate's own key, not the algorithm its issuer signed it with.
+                AsymmetricKeyParameter certKey = DotNetUtilities.FromX509Certificate(new X509Certificate2(System.Convert.FromBase64String(certity.CertData))).GetPublicKey();
+                if (certKey is Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters)
                 {
                     algo = "RSA";
                     sigScheme = SignatureScheme.RSASSA_PKCS1_v1_5;
                     log.Info("Signing using RSA");
                 }
-                else if (certity.SigAlgo.Contains("EC"))
+                else if (certKey is Org.BouncyCastle.Crypto.Parameters.ECPublicKeyParameters)
                 {
                     algo = "EC";
                     sigScheme = SignatureScheme.ECC_PKCS1_v1_5;
@@ -433,7 +433,9 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
                     foreach (SignerInformation si in signer)
                     {
                         log.Info("GetContentDigest : " + si.IsCounterSignature);
-                        if (si.Verify(x509Cert.GetPublicKey()))
+                        // The signer's own certificate, wherever it stands among the chain's certificates.
+                        X509Certificate signerCert = signedData.GetCertificates("Collection").GetMatches(si.SignerID).Cast<X509Certificate>().FirstOrDefault() ?? x509Cert;
+                        if (si.Verify(signerCert.GetPublicKey()))
                         {
                             stts.isValid = true;
                         }

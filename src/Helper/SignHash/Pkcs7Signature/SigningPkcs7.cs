@@ -49,6 +49,7 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
                 else
                 {
                     orgUnit = "";
+                    ouStr2 = false;
 
                     log.Info("OU is null");
                 }
@@ -129,7 +130,7 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
                 {
                     if (cert.userSERIALNUMBER == userId || cert.UserSN == userId && userIdMatch.Equals(true) && userId.Length >= 10)
                     {
-                        if (cert.UserOU != orgUnit || ouStr2.Equals(false))
+                        if (!cert.SubjectDN.Replace(" ", "").Contains("OU="))
                         {
                             log.Info("Request userID equal to Current cert userID");
 
