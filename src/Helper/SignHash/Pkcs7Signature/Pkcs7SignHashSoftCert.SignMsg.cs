@@ -20,36 +20,36 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
         public PDFInfo SignMsg(RequestSign hash, string pin, string KeyStore)
         {
             PDFInfo pdfinfo = new PDFInfo();
-            int? errCode = baseError + 10;
+            int errCode = baseError + 10;
             try
             {
                 log.Info("##### BEGIN to Sign Hash Using SoftCert #####");
                 string currentDir = Directory.GetCurrentDirectory();
-                CertXMLInfoHandler ctr = new CertXMLInfoHandler();
+                CertXMLInfoHandler certHandler = new CertXMLInfoHandler();
                 string filename = System.Configuration.ConfigurationManager.AppSettings.Get("CertData");
-                CertDetails certity = ctr.ReadCertXML(currentDir + filename);
-                if (certity.ErrCode != "000")
+                CertDetails certDetails = certHandler.ReadCertXML(currentDir + filename);
+                if (certDetails.ErrCode != "000")
                 {
-                    pdfinfo.ErrCode = certity.ErrCode;
-                    pdfinfo.ErrMsg = certity.ErrMsg;
-                    log.Error(certity.ErrCode + " - " + certity.ErrMsg);
+                    pdfinfo.ErrCode = certDetails.ErrCode;
+                    pdfinfo.ErrMsg = certDetails.ErrMsg;
+                    log.Error(certDetails.ErrCode + " - " + certDetails.ErrMsg);
                     return pdfinfo;
                 }
-                else if (certity.CertStatus.CaseInsensitiveContains("Revoked"))
+                else if (certDetails.CertStatus.CaseInsensitiveContains("Revoked"))
                 {
                     pdfinfo.ErrCode = errCode.ToString();
                     pdfinfo.ErrMsg = "Cannot do Signing, The certificate has been revoked";
                     log.Error(pdfinfo.ErrCode + " - " + pdfinfo.ErrMsg);
                     return pdfinfo;
                 }
-                else if (certity.CertStatus.CaseInsensitiveContains("Expired"))
+                else if (certDetails.CertStatus.CaseInsensitiveContains("Expired"))
                 {
                     pdfinfo.ErrCode = (errCode + 1).ToString();
                     pdfinfo.ErrMsg = "Cannot do Signing, The certificate has expired";
                     log.Error(pdfinfo.ErrCode + " - " + pdfinfo.ErrMsg);
                     return pdfinfo;
                 }
-                else if (certity.CertStatus.CaseInsensitiveContains("Invalid"))
+                else if (certDetails.CertStatus.CaseInsensitiveContains("Invalid"))
                 {
                     pdfinfo.ErrCode = (errCode + 2).ToString();
                     pdfinfo.ErrMsg = "Cannot do Signing, The certificate is not yet valid";
@@ -72,28 +72,28 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
                     }
                 }
                 AsymmetricKeyParameter privateKey = store.GetKey(keyAlias).Key;
-                string algo = DotNetUtilities.FromX509Certificate(new X509Certificate2(Convert.FromBase64String(certity.CertData))).GetPublicKey() is Org.BouncyCastle.Crypto.Parameters.ECPublicKeyParameters ? "EC" : "RSA";
+                string algo = DotNetUtilities.FromX509Certificate(new X509Certificate2(Convert.FromBase64String(certDetails.CertData))).GetPublicKey() is Org.BouncyCastle.Crypto.Parameters.ECPublicKeyParameters ? "EC" : "RSA";
                 log.Info("Signature Algorithm : " + algo);
 
                 List<ResponseListed> signatureList = new List<ResponseListed>();
                 foreach (Listed Pdfitem in hash.PDFList)
                 {
                     log.Info("itemToSignHash : " + Pdfitem.PdfHash);
-                    GetTimeStampWSClient TSSclient = new GetTimeStampWSClient();
-                    StatusInfo singleResult = TSSclient.GetTimeStamp(Pdfitem.PdfHash);
-                    log.Info("GetTimeStamp call status: " + singleResult.ErrCode + " - " + singleResult.ErrMsg);
-                    DateTime parsedDate = DateTime.ParseExact(singleResult.ErrMsg, "dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+                    GetTimeStampWSClient tsClient = new GetTimeStampWSClient();
+                    StatusInfo timeStamp = tsClient.GetTimeStamp(Pdfitem.PdfHash);
+                    log.Info("GetTimeStamp call status: " + timeStamp.ErrCode + " - " + timeStamp.ErrMsg);
+                    DateTime parsedDate = DateTime.ParseExact(timeStamp.ErrMsg, "dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture);
 
-                    StatusInfo singstatus = SignHash(Pdfitem.PdfHash, privateKey, certity.CertData, parsedDate, algo);
-                    StatusInfo result = singstatus.ErrCode == "000" ? verifySignature(singstatus.SignedHash, Pdfitem.PdfHash) : singstatus;
+                    StatusInfo signStatus = SignHash(Pdfitem.PdfHash, privateKey, certDetails.CertData, parsedDate, algo);
+                    StatusInfo result = signStatus.ErrCode == "000" ? verifySignature(signStatus.SignedHash, Pdfitem.PdfHash) : signStatus;
                     ResponseListed item = new ResponseListed { PdfRef = Pdfitem.PdfRef };
                     if (result.isValid)
                     {
                         item.SigErrCode = "000";
                         item.SigErrMsg = "Signature is valid";
-                        item.SignatureData = System.Net.WebUtility.UrlEncode(singstatus.SignedHash);
-                        item.SigTimestamp = singleResult.ErrMsg;
-                        item.SigTimestampToken = System.Net.WebUtility.UrlEncode(singleResult.TsToken);
+                        item.SignatureData = System.Net.WebUtility.UrlEncode(signStatus.SignedHash);
+                        item.SigTimestamp = timeStamp.ErrMsg;
+                        item.SigTimestampToken = System.Net.WebUtility.UrlEncode(timeStamp.TsToken);
                     }
                     else
                     {

@@ -29,7 +29,7 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
         /// </summary>
         public PDFInfo SignPDF(RequestSign hash, string pinNumber, string KeyStore)
         {
-            int? errCode = baseError;
+            int errCode = baseError;
             bool state = ValidateParameter(hash, pinNumber, KeyStore);
             PDFInfo pdfinfo = new PDFInfo();
             if (!state)
@@ -142,23 +142,23 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
         /// </summary>
         public StatusInfo verifySignature(string signature, string pdfhash)
         {
-            StatusInfo stts = new StatusInfo();
+            StatusInfo status = new StatusInfo();
             byte[] signatureBytes = Convert.FromBase64String(signature);
             byte[] pdfhashBytes = Convert.FromBase64String(pdfhash);
-            X509Certificate2 cert2 = null;
+            X509Certificate2 lastCert = null;
             try
             {
                 System.Security.Cryptography.Pkcs.SignedCms signedCms = new System.Security.Cryptography.Pkcs.SignedCms();
                 signedCms.Decode(signatureBytes);
                 foreach (X509Certificate2 cert in signedCms.Certificates)
                 {
-                    cert2 = cert;
+                    lastCert = cert;
                 }
-                X509Certificate x509Cert = DotNetUtilities.FromX509Certificate(cert2);
+                X509Certificate x509Cert = DotNetUtilities.FromX509Certificate(lastCert);
                 CmsProcessableByteArray cmsByte = new CmsProcessableByteArray(pdfhashBytes);
-                using (var bais = new MemoryStream(signatureBytes))
+                using (var signatureStream = new MemoryStream(signatureBytes))
                 {
-                    CmsSignedData signedData = new CmsSignedData(cmsByte, bais);
+                    CmsSignedData signedData = new CmsSignedData(cmsByte, signatureStream);
                     var signer = signedData.GetSignerInfos().GetSigners().Cast<SignerInformation>().ToList();
                     // Only the last signer's result survives in isValid, because each iteration
                     // overwrites it. isValid stays false when there are no signers.
@@ -166,22 +166,22 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
                     {
                         if (si.Verify(x509Cert.GetPublicKey()))
                         {
-                            stts.isValid = true;
+                            status.isValid = true;
                         }
                         else
                         {
-                            stts.isValid = false;
+                            status.isValid = false;
                         }
                     }
                 }
             }
             catch (Exception ex)
             {
-                stts.ErrCode = "100";
-                stts.ErrMsg = "Verify Signature failed";
+                status.ErrCode = "100";
+                status.ErrMsg = "Verify Signature failed";
                 log.Error(ex);
             }
-            return stts;
+            return status;
         }
     }
 }

@@ -36,7 +36,7 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
         /// </summary>
         public PDFInfo SignPDF(RequestSign hash, string TokenType, string pinNumber)
         {
-            int? errCode = baseError;
+            int errCode = baseError;
             bool state = ValidateParameter(hash, TokenType, pinNumber);
             PDFInfo pdfinfo = new PDFInfo();
             if (!state)
@@ -81,53 +81,52 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
         /// </summary>
         public PDFInfo SignMsg(RequestSign hash, string TokenType, string pin)
         {
-            StatusInfo singstatus = null;
+            StatusInfo signStatus = null;
             string desc = null;
             string algo = null;
             SignatureScheme sigScheme;
             PDFInfo pdfinfo = new PDFInfo();
-            int? errCode = baseError + 10;
+            int errCode = baseError + 10;
             try
             {
                 log.Info("##### BEGIN to Sign Hash Using Token #####");
                 string currentDir = System.IO.Directory.GetCurrentDirectory();
-                CertXMLInfoHandler ctr = new CertXMLInfoHandler();
+                CertXMLInfoHandler certHandler = new CertXMLInfoHandler();
                 string filename = System.Configuration.ConfigurationManager.AppSettings.Get("CertData");
                 // The certificate XML path is the current working directory joined directly to the
                 // configured name, so the setting must carry its own leading separator.
-                CertDetails certity = ctr.ReadCertXML(currentDir + filename);
-                if (certity.ErrCode != "000")
+                CertDetails certDetails = certHandler.ReadCertXML(currentDir + filename);
+                if (certDetails.ErrCode != "000")
                 {
-                    pdfinfo.ErrCode = certity.ErrCode;
-                    pdfinfo.ErrMsg = certity.ErrMsg;
-                    log.Error(certity.ErrCode + " - " + certity.ErrMsg);
+                    pdfinfo.ErrCode = certDetails.ErrCode;
+                    pdfinfo.ErrMsg = certDetails.ErrMsg;
+                    log.Error(certDetails.ErrCode + " - " + certDetails.ErrMsg);
                     return pdfinfo;
                 }
-                else if (certity.ErrCode == "000" && certity.CertStatus.CaseInsensitiveContains("Revoked"))
+                else if (certDetails.ErrCode == "000" && certDetails.CertStatus.CaseInsensitiveContains("Revoked"))
                 {
                     pdfinfo.ErrCode = errCode.ToString();
                     pdfinfo.ErrMsg = "Cannot do Signing, The certificate has been revoked";
-                    log.Error(certity.ErrCode + " - " + certity.ErrMsg);
+                    log.Error(certDetails.ErrCode + " - " + certDetails.ErrMsg);
                     return pdfinfo;
                 }
-                else if (certity.ErrCode == "000" && certity.CertStatus.CaseInsensitiveContains("Expired"))
+                else if (certDetails.ErrCode == "000" && certDetails.CertStatus.CaseInsensitiveContains("Expired"))
                 {
                     pdfinfo.ErrCode = (errCode + 1).ToString();
                     pdfinfo.ErrMsg = "Cannot do Signing, The certificate has expired";
-                    log.Error(certity.ErrCode + " - " + certity.ErrMsg);
+                    log.Error(certDetails.ErrCode + " - " + certDetails.ErrMsg);
                     return pdfinfo;
                 }
-                else if (certity.ErrCode == "000" && certity.CertStatus.CaseInsensitiveContains("Invalid"))
+                else if (certDetails.ErrCode == "000" && certDetails.CertStatus.CaseInsensitiveContains("Invalid"))
                 {
                     pdfinfo.ErrCode = (errCode + 2).ToString();
                     pdfinfo.ErrMsg = "Cannot do Signing, The certificate is not yet valid";
-                    log.Error(certity.ErrCode + " - " + certity.ErrMsg);
+                    log.Error(certDetails.ErrCode + " - " + certDetails.ErrMsg);
                     return pdfinfo;
                 }
 
                 #region defined Token Library Path used
                 string pkcsLibraryPath = null;
-                string TOKEN_TYPE = TokenType;
                 string tsaClients = System.Configuration.ConfigurationManager.AppSettings.Get("tsaClient");
                 string tsaAcc = System.Configuration.ConfigurationManager.AppSettings.Get("tsaAcc");
                 string tsaPass = System.Configuration.ConfigurationManager.AppSettings.Get("tsaPass");
@@ -136,23 +135,23 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
                 log.Info("Defined Which Token Library Used");
                 // Token types are matched exactly and case-sensitively. Each name is also the
                 // appSettings key that holds its PKCS#11 library path.
-                if (TOKEN_TYPE == "ST3 Ace")
+                if (TokenType == "ST3 Ace")
                 {
                     pkcsLibraryPath = System.Configuration.ConfigurationManager.AppSettings.Get("ST3 Ace");
                 }
-                else if (TOKEN_TYPE == "GPKI")
+                else if (TokenType == "GPKI")
                 {
                     pkcsLibraryPath = System.Configuration.ConfigurationManager.AppSettings.Get("GPKI");
                 }
-                else if (TOKEN_TYPE == "ST3/GPKI")
+                else if (TokenType == "ST3/GPKI")
                 {
                     pkcsLibraryPath = System.Configuration.ConfigurationManager.AppSettings.Get("ST3/GPKI");
                 }
-                else if (TOKEN_TYPE == "SytaLio")
+                else if (TokenType == "SytaLio")
                 {
                     pkcsLibraryPath = System.Configuration.ConfigurationManager.AppSettings.Get("SytaLio");
                 }
-                else if (TOKEN_TYPE == "SafeNet")
+                else if (TokenType == "SafeNet")
                 {
                     pkcsLibraryPath = System.Configuration.ConfigurationManager.AppSettings.Get("SafeNet");
                 }
@@ -167,7 +166,7 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
 
                 #region defined signature alogo
                 // The scheme follows the certificate's own key, not the algorithm its issuer signed it with.
-                AsymmetricKeyParameter certKey = DotNetUtilities.FromX509Certificate(new X509Certificate2(System.Convert.FromBase64String(certity.CertData))).GetPublicKey();
+                AsymmetricKeyParameter certKey = DotNetUtilities.FromX509Certificate(new X509Certificate2(System.Convert.FromBase64String(certDetails.CertData))).GetPublicKey();
                 if (certKey is Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters)
                 {
                     algo = "RSA";
@@ -194,30 +193,30 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
                 string tmpFilePath = @"C:\Document\Document.txt";
                 // When a key ID is known, the label is cleared so the key is looked up by ID
                 // alone.
-                if (!string.IsNullOrEmpty(certity.CkaID))
+                if (!string.IsNullOrEmpty(certDetails.CkaID))
                 {
-                    certity.CkaLabel = null;
+                    certDetails.CkaLabel = null;
                 }
 
                 #endregion
 
                 // The generator owns the token session; everything that uses it stays inside this
                 // using block so that the session closes even when an item fails.
-                using (var pkcs7SignatureGenerator = new Pkcs7SignatureGenerator(pkcsLibraryPath, certity.TokenSerialNumber, certity.TokenLabel,
-                    pin, certity.CkaLabel, certity.CkaID, hashAlgorithm, sigScheme, algo))
+                using (var pkcs7SignatureGenerator = new Pkcs7SignatureGenerator(pkcsLibraryPath, certDetails.TokenSerialNumber, certDetails.TokenLabel,
+                    pin, certDetails.CkaLabel, certDetails.CkaID, hashAlgorithm, sigScheme, algo))
                 {
                     Console.WriteLine(string.Format(
                     "Signing hash \"{0}\" using private key with ID \"{1}\" and label \"{2}\" stored on token with serial \"{3}\" and label \"{4}\"",
                     tmpFilePath,
-                    certity.CkaID,
-                    certity.CkaLabel,
-                    certity.TokenSerialNumber,
-                    certity.TokenLabel));
+                    certDetails.CkaID,
+                    certDetails.CkaLabel,
+                    certDetails.TokenSerialNumber,
+                    certDetails.TokenLabel));
                     log.Info("pkcsLibraryPath : " + pkcsLibraryPath);
-                    log.Info("TokenSerialNumber : " + certity.TokenSerialNumber);
+                    log.Info("TokenSerialNumber : " + certDetails.TokenSerialNumber);
                     log.Info("Length : " + pin.Length.ToString());
-                    log.Info("CkaLabel : " + certity.CkaLabel);
-                    log.Info("CkaID : " + certity.CkaID);
+                    log.Info("CkaLabel : " + certDetails.CkaLabel);
+                    log.Info("CkaID : " + certDetails.CkaID);
                     log.Info("hashAlgorithm : " + hashAlgorithm.ToString());
                     log.Info("sigScheme : " + sigScheme.ToString());
 
@@ -242,7 +241,7 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
                     }
                     else
                     {
-                        X509Chain chain2 = new X509Chain
+                        X509Chain x509Chain = new X509Chain
                         {
                             ChainPolicy =
                             {
@@ -252,10 +251,10 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
                             }
                         };
                         log.Info("build cert client into X509 Chain");
-                        chain2.Build(x509Cert);
+                        x509Chain.Build(x509Cert);
                         log.Info("done build cert");
                         int i = 0;
-                        foreach (X509ChainElement x509ChainElement in chain2.ChainElements)
+                        foreach (X509ChainElement x509ChainElement in x509Chain.ChainElements)
                         {
                             i++;
                             chain.Add(DotNetUtilities.FromX509Certificate(x509ChainElement.Certificate));
@@ -263,10 +262,10 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
                         log.Info("x509ChainElement loop count :" + i.ToString());
                     }
                     var PdfList = hash.PDFList;
-                    StatusInfo singstatusinfo = new StatusInfo();
+                    StatusInfo itemStatus = new StatusInfo();
                     Responses SigResponse = new Responses();
                     SigResponse.SignatureList = new List<ResponseListed>();
-                    int ct = 0;
+                    int count = 0;
                     log.Info("pdflist : " + PdfList.Count.ToString());
                     foreach (Listed Pdfitem in PdfList)
                     {
@@ -275,18 +274,18 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
                         // carried in ErrMsg as "dd-MM-yyyy HH:mm:ss", for example "05-03-2024
                         // 14:07:09". If that text is missing or malformed, ParseExact throws, and
                         // the whole batch fails with 520.
-                        GetTimeStampWSClient TSSclient = new GetTimeStampWSClient();
-                        StatusInfo singleResult = TSSclient.GetTimeStamp(Pdfitem.PdfHash);
-                        log.Info("GetTimeStamp call status: " + singleResult.ErrCode + " - " + singleResult.ErrMsg + " - " + singleResult.TsToken);
-                        string oDate = singleResult.ErrMsg;
+                        GetTimeStampWSClient tsClient = new GetTimeStampWSClient();
+                        StatusInfo timeStamp = tsClient.GetTimeStamp(Pdfitem.PdfHash);
+                        log.Info("GetTimeStamp call status: " + timeStamp.ErrCode + " - " + timeStamp.ErrMsg + " - " + timeStamp.TsToken);
+                        string oDate = timeStamp.ErrMsg;
                         DateTime parsedDate = DateTime.ParseExact(oDate, "dd-MM-yyyy HH:mm:ss",
                             CultureInfo.InvariantCulture);
                         byte[] hashBytes = System.Convert.FromBase64String(Pdfitem.PdfHash);
-                        string responseData = null;
-                        string responseData2 = null;
+                        string signatureData = null;
+                        string sigTimestampToken = null;
                         #region real sign hash
-                        singstatus = SignHash(pkcs7SignatureGenerator, Pdfitem.PdfHash, signingCertificate, chain, parsedDate);
-                        if (singstatus.ErrCode == "000")
+                        signStatus = SignHash(pkcs7SignatureGenerator, Pdfitem.PdfHash, signingCertificate, chain, parsedDate);
+                        if (signStatus.ErrCode == "000")
                         {
                             StatusInfo result = new StatusInfo();
                             log.Info("Signing success, proceed to verify signature..");
@@ -298,67 +297,67 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
                             }
                             else
                             {
-                                result = verifySignature(singstatus.SignedHash, Pdfitem.PdfHash);
+                                result = verifySignature(signStatus.SignedHash, Pdfitem.PdfHash);
                             }
                             if (result.isValid)
                             {
                                 if (algo == "EC")
                                 {
-                                    singstatusinfo.ErrCode = "000";
-                                    singstatusinfo.ErrMsg = "Signature is valid";
-                                    log.Info("Signature : " + singstatus.SignedHash + "|" + ECkey + "|ECC");
+                                    itemStatus.ErrCode = "000";
+                                    itemStatus.ErrMsg = "Signature is valid";
+                                    log.Info("Signature : " + signStatus.SignedHash + "|" + ECkey + "|ECC");
                                     // EC results append the base64 DER public key and a "|ECC" tag
                                     // after the signature, separated by pipes. The whole string is
                                     // URL-encoded, so "|" becomes "%7C".
-                                    responseData = System.Net.WebUtility.UrlEncode(singstatus.SignedHash + "|" + ECkey + "|ECC");
-                                    responseData2 = System.Net.WebUtility.UrlEncode(singleResult.TsToken);
-                                    log.Info(singstatusinfo.ErrCode + " - " + singstatusinfo.ErrMsg);
+                                    signatureData = System.Net.WebUtility.UrlEncode(signStatus.SignedHash + "|" + ECkey + "|ECC");
+                                    sigTimestampToken = System.Net.WebUtility.UrlEncode(timeStamp.TsToken);
+                                    log.Info(itemStatus.ErrCode + " - " + itemStatus.ErrMsg);
                                 }
                                 else
                                 {
-                                    singstatusinfo.ErrCode = "000";
-                                    singstatusinfo.ErrMsg = "Signature is valid";
-                                    responseData = System.Net.WebUtility.UrlEncode(singstatus.SignedHash);
-                                    responseData2 = System.Net.WebUtility.UrlEncode(singleResult.TsToken);
-                                    log.Info(singstatusinfo.ErrCode + " - " + singstatusinfo.ErrMsg);
+                                    itemStatus.ErrCode = "000";
+                                    itemStatus.ErrMsg = "Signature is valid";
+                                    signatureData = System.Net.WebUtility.UrlEncode(signStatus.SignedHash);
+                                    sigTimestampToken = System.Net.WebUtility.UrlEncode(timeStamp.TsToken);
+                                    log.Info(itemStatus.ErrCode + " - " + itemStatus.ErrMsg);
                                 }
 
                             }
                             else
                             {
-                                singstatusinfo.ErrCode = "100";
-                                singstatusinfo.ErrMsg = result.ErrMsg ?? "Verify Signature failed";
-                                responseData = null;
-                                responseData2 = null;
+                                itemStatus.ErrCode = "100";
+                                itemStatus.ErrMsg = result.ErrMsg ?? "Verify Signature failed";
+                                signatureData = null;
+                                sigTimestampToken = null;
                                 // On failure, the timestamp text is cleared so that the entry
                                 // carries no SigTimestamp.
-                                singleResult.ErrMsg = null;
-                                log.Info(singstatusinfo.ErrCode + " - " + singstatusinfo.ErrMsg);
+                                timeStamp.ErrMsg = null;
+                                log.Info(itemStatus.ErrCode + " - " + itemStatus.ErrMsg);
                             }
                         }
                         else
                         {
-                            singstatusinfo.ErrCode = "100";
-                            singstatusinfo.ErrMsg = singstatus.ErrMsg;
-                            responseData = null;
-                            responseData2 = null;
-                            singleResult.ErrMsg = null;
-                            log.Info(singstatusinfo.ErrCode + " - " + singstatusinfo.ErrMsg);
+                            itemStatus.ErrCode = "100";
+                            itemStatus.ErrMsg = signStatus.ErrMsg;
+                            signatureData = null;
+                            sigTimestampToken = null;
+                            timeStamp.ErrMsg = null;
+                            log.Info(itemStatus.ErrCode + " - " + itemStatus.ErrMsg);
                         }
                         #endregion
-                        // ct always equals the current count, so Insert behaves like Add and keeps
+                        // count always equals the list's length, so Insert behaves like Add and keeps
                         // the response order aligned with PdfList.
-                        SigResponse.SignatureList.Insert(ct, new ResponseListed
+                        SigResponse.SignatureList.Insert(count, new ResponseListed
                         {
-                            SigErrCode = singstatusinfo.ErrCode,
-                            SigErrMsg = singstatusinfo.ErrMsg,
+                            SigErrCode = itemStatus.ErrCode,
+                            SigErrMsg = itemStatus.ErrMsg,
                             PdfRef = Pdfitem.PdfRef,
-                            SignatureData = responseData,
-                            SigTimestamp = singleResult.ErrMsg,
-                            SigTimestampToken = responseData2
+                            SignatureData = signatureData,
+                            SigTimestamp = timeStamp.ErrMsg,
+                            SigTimestampToken = sigTimestampToken
                         }
                     );
-                        ct += 1;
+                        count += 1;
                     }
                     // Overall success is reported even when individual documents failed; callers
                     // must check SigErrCode on each entry.
@@ -409,23 +408,23 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
 
         public StatusInfo verifySignature(string signature, string pdfhash)
         {
-            StatusInfo stts = new StatusInfo();
+            StatusInfo status = new StatusInfo();
             byte[] signatureBytes = Convert.FromBase64String(signature);
             byte[] pdfhashBytes = Convert.FromBase64String(pdfhash);
-            X509Certificate2 cert2 = null;
+            X509Certificate2 lastCert = null;
             try
             {
                 System.Security.Cryptography.Pkcs.SignedCms signedCms = new System.Security.Cryptography.Pkcs.SignedCms();
                 signedCms.Decode(signatureBytes);
                 foreach (X509Certificate2 cert in signedCms.Certificates)
                 {
-                    cert2 = cert;
+                    lastCert = cert;
                 }
-                X509Certificate x509Cert = DotNetUtilities.FromX509Certificate(cert2);
+                X509Certificate x509Cert = DotNetUtilities.FromX509Certificate(lastCert);
                 CmsProcessableByteArray cmsByte = new CmsProcessableByteArray(pdfhashBytes);
-                using (var bais = new MemoryStream(signatureBytes))
+                using (var signatureStream = new MemoryStream(signatureBytes))
                 {
-                    CmsSignedData signedData = new CmsSignedData(cmsByte, bais);
+                    CmsSignedData signedData = new CmsSignedData(cmsByte, signatureStream);
                     SignerInformationStore signers = signedData.GetSignerInfos();
                     log.Info("SignedContent : " + signedData.SignedContent);
                     var signer = signers.GetSigners().Cast<SignerInformation>().ToList();
@@ -437,22 +436,22 @@ namespace DranoTec.Helper.SignHash.Pkcs7Signature
                         X509Certificate signerCert = signedData.GetCertificates("Collection").GetMatches(si.SignerID).Cast<X509Certificate>().FirstOrDefault() ?? x509Cert;
                         if (si.Verify(signerCert.GetPublicKey()))
                         {
-                            stts.isValid = true;
+                            status.isValid = true;
                         }
                         else
                         {
-                            stts.isValid = false;
+                            status.isValid = false;
                         }
                     }
                 }
             }
             catch (Exception ex)
             {
-                stts.ErrCode = "100";
-                stts.ErrMsg = "Verify Signature failed";
+                status.ErrCode = "100";
+                status.ErrMsg = "Verify Signature failed";
                 log.Error(ex);
             }
-            return stts;
+            return status;
         }
 
         /// <summary>
