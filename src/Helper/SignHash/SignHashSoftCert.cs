@@ -350,9 +350,9 @@ namespace DranoTec.Helper.SignHash
 
                     signAlgo = "NONEwithRSA";
 
-                    Asn1Encodable[] digest2 = new Asn1Encodable[] { new AlgorithmIdentifier(NistObjectIdentifiers.IdSha256), new DerOctetString(Convert.FromBase64String(hash)) };
+                    Asn1Encodable[] digest = new Asn1Encodable[] { new AlgorithmIdentifier(NistObjectIdentifiers.IdSha256), new DerOctetString(Convert.FromBase64String(hash)) };
                     
-                    bytes = new DerSequence(digest2).GetEncoded();
+                    bytes = new DerSequence(digest).GetEncoded();
                 }
                 else
                 {

@@ -22,6 +22,7 @@ using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
+using DranoTec.Handler;
 using X509Certificate2 = System.Security.Cryptography.X509Certificates.X509Certificate2;
 using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
 
@@ -36,8 +37,7 @@ namespace DranoTec.Helper.SignHash
         public PDFInfo SignPDF(RequestSign hash, string tokenType, string pinNumber)
         {
             int currErrCnt = baseError;
-            bool result;
-            result = ValidateParameter(hash, tokenType, pinNumber);
+            bool result = ValidateParameter(hash, tokenType, pinNumber);
             PDFInfo PDF = new PDFInfo();
             if (!result)
             {
@@ -79,7 +79,7 @@ namespace DranoTec.Helper.SignHash
 
         public PDFInfo SignMsg(RequestSign hash, string tokenType, string pin)
         {
-            StatusInfo sout = null;
+            StatusInfo signStatus = null;
             string signedHash = null;
 
             PDFInfo objPDF = new PDFInfo();
@@ -103,7 +103,7 @@ namespace DranoTec.Helper.SignHash
                     return objPDF; //invalid certificate. return directly
                 }
 
-                if (certDetails.ErrCode == "000" && Handler.Extensions.CaseInsensitiveContains(certDetails.CertStatus, "Revoked", StringComparison.CurrentCultureIgnoreCase))
+                if (certDetails.ErrCode == "000" && certDetails.CertStatus.CaseInsensitiveContains("Revoked", StringComparison.CurrentCultureIgnoreCase))
                 {
                     objPDF.ErrCode = currErrCnt.ToString();
                     objPDF.ErrMsg = "Cannot do Signing, The certificate has been revoked";
@@ -112,7 +112,7 @@ namespace DranoTec.Helper.SignHash
 
                     return objPDF;
                 }
-                if (certDetails.ErrCode == "000" && Handler.Extensions.CaseInsensitiveContains(certDetails.CertStatus, "Expired", StringComparison.CurrentCultureIgnoreCase))
+                if (certDetails.ErrCode == "000" && certDetails.CertStatus.CaseInsensitiveContains("Expired", StringComparison.CurrentCultureIgnoreCase))
                 {
                     objPDF.ErrCode = (currErrCnt + 1).ToString();
                     objPDF.ErrMsg = "Cannot do Signing, The certificate has expired";
@@ -121,7 +121,7 @@ namespace DranoTec.Helper.SignHash
 
                     return objPDF;
                 }
-                if (certDetails.ErrCode == "000" && Handler.Extensions.CaseInsensitiveContains(certDetails.CertStatus, "Invalid", StringComparison.CurrentCultureIgnoreCase))
+                if (certDetails.ErrCode == "000" && certDetails.CertStatus.CaseInsensitiveContains("Invalid", StringComparison.CurrentCultureIgnoreCase))
                 {
                     objPDF.ErrCode = (currErrCnt + 2).ToString();
                     objPDF.ErrMsg = "Cannot do Signing, The certificate is not yet valid";
@@ -236,16 +236,16 @@ namespace DranoTec.Helper.SignHash
                                 tsStatus.ErrMsg = null;
                             }
 
-                            sout = SignHash(session, mechanisms, privateKeyHandle, sig_algo, itemToSignHash); //send bulk to sign by loop
+                            signStatus = SignHash(session, mechanisms, privateKeyHandle, sig_algo, itemToSignHash); //send bulk to sign by loop
 
-                            if (sout.ErrCode == "000")
+                            if (signStatus.ErrCode == "000")
                             {
-                                PvtKeyAlgo = sout.PvtKeyAlgo;
-                                signature = Convert.FromBase64String(sout.SignedHash);
+                                PvtKeyAlgo = signStatus.PvtKeyAlgo;
+                                signature = Convert.FromBase64String(signStatus.SignedHash);
 
-                                statusHash = verifySignature(sout.sig_algo, pubKey, sout.hash_byte, signature); //validate signature
+                                statusHash = verifySignature(signStatus.sig_algo, pubKey, signStatus.hash_byte, signature); //validate signature
 
-                                if (statusHash.isValid == true)
+                                if (statusHash.isValid)
                                 {
                                     statusHash.ErrCode = "000";
                                     statusHash.ErrMsg = "Signature is valid";
@@ -254,15 +254,15 @@ namespace DranoTec.Helper.SignHash
                                 {
                                     statusHash.ErrCode = "100";
                                     statusHash.ErrMsg = statusHash.ErrMsg ?? "Verify Signature failed"; //invalid signature
-                                    sout.SignedHash = null;
+                                    signStatus.SignedHash = null;
                                     tsStatus.ErrMsg = null;
                                 }
                             }
                             else
                             {
                                 statusHash.ErrCode = "100";
-                                statusHash.ErrMsg = sout.ErrMsg; // signing failed
-                                sout.SignedHash = null;
+                                statusHash.ErrMsg = signStatus.ErrMsg; // signing failed
+                                signStatus.SignedHash = null;
                                 tsStatus.ErrMsg = null;
                             }
 
@@ -271,7 +271,7 @@ namespace DranoTec.Helper.SignHash
                                 SigErrCode = statusHash.ErrCode,
                                 SigErrMsg = statusHash.ErrMsg,
                                 PdfRef = itemToSignHash.PdfRef,
-                                SignatureData = sout.SignedHash,
+                                SignatureData = signStatus.SignedHash,
                                 SigTimestamp = tsStatus.ErrMsg
                             });
 
@@ -314,7 +314,7 @@ namespace DranoTec.Helper.SignHash
 
             try
             {
-                if (Handler.Extensions.CaseInsensitiveContains(algo, "ECDSA", StringComparison.CurrentCultureIgnoreCase)) //ECDSA
+                if (algo.CaseInsensitiveContains("ECDSA", StringComparison.CurrentCultureIgnoreCase)) //ECDSA
                 { 
                     sig_algo = "NONEwithECDSA";
                     PvtKeyAlgo = "EC"; //public key
@@ -324,7 +324,7 @@ namespace DranoTec.Helper.SignHash
                     mechanisms = new Mechanism(CKM.CKM_ECDSA); //ECDSA
                     log.Info("Signature Algorithm : " + sig_algo);
                 }
-                else if (Handler.Extensions.CaseInsensitiveContains(algo, "RSA", StringComparison.CurrentCultureIgnoreCase)) //RSA
+                else if (algo.CaseInsensitiveContains("RSA", StringComparison.CurrentCultureIgnoreCase)) //RSA
                 {
                     sig_algo = "NONEwithRSA";
                     PvtKeyAlgo = "RSA"; //public key
@@ -363,10 +363,10 @@ namespace DranoTec.Helper.SignHash
                     int half = signature.Length / 2;
                     signature = new DerSequence(new DerInteger(new BigInteger(1, signature, 0, half)), new DerInteger(new BigInteger(1, signature, half, half))).GetDerEncoded();
                 }
-                ISigner signature2 = SignerUtilities.GetSigner(sig_algo);
-                signature2.Init(false, pubKey);
-                signature2.BlockUpdate(hash_byte, 0, hash_byte.Length);
-                bool isValid = signature2.VerifySignature(signature);
+                ISigner verifier = SignerUtilities.GetSigner(sig_algo);
+                verifier.Init(false, pubKey);
+                verifier.BlockUpdate(hash_byte, 0, hash_byte.Length);
+                bool isValid = verifier.VerifySignature(signature);
 
                 statusInfo.isValid = isValid;
             }

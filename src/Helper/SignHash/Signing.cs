@@ -12,7 +12,7 @@ namespace DranoTec.Helper.SignHash
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        private bool ouStr2;
+        private bool orgUnitMatch;
 
         public PDFInfo SignPDF(RequestSign dataDes)
         {
@@ -44,14 +44,14 @@ namespace DranoTec.Helper.SignHash
                 {
                     string orgUnitNoSpace = orgUnit.Replace(" ", "");
 
-                    ouStr2 = cert.SubjectDN.Replace(" ", "").Contains("OU=" + orgUnitNoSpace);
+                    orgUnitMatch = cert.SubjectDN.Replace(" ", "").Contains("OU=" + orgUnitNoSpace);
 
                     log.Info("remove whitespace : " + cert.SubjectDN.Replace(" ", ""));
                 }
                 else
                 {
                     orgUnit = "";
-                    ouStr2 = false;
+                    orgUnitMatch = false;
 
                     log.Info("OU is null");
                 }
@@ -62,13 +62,13 @@ namespace DranoTec.Helper.SignHash
 
                 log.Info("verify userID : " + userIdMatch.ToString().ToUpper() + ", Value = " + userId);
 
-                log.Info("verify OU : " + ouStr2.ToString().ToUpper() + ", Value = " + orgUnit);
+                log.Info("verify OU : " + orgUnitMatch.ToString().ToUpper() + ", Value = " + orgUnit);
 
                 if (cert.ErrCode == "000")
                 {
-                    if (cert.userSERIALNUMBER == userId || cert.UserSN == userId && userIdMatch.Equals(true) && userId.Length >= 10)
+                    if (cert.userSERIALNUMBER == userId || cert.UserSN == userId && userIdMatch && userId.Length >= 10)
                     {
-                        if (cert.UserOU == orgUnit || ouStr2.Equals(true))
+                        if (cert.UserOU == orgUnit || orgUnitMatch)
                         {
                             log.Info("Request userID equal to Current cert userID");
 
@@ -134,7 +134,7 @@ namespace DranoTec.Helper.SignHash
 
                 if (cert.ErrCode == "000")
                 {
-                    if (cert.userSERIALNUMBER == userId || cert.UserSN == userId && userIdMatch.Equals(true) && userId.Length >= 10)
+                    if (cert.userSERIALNUMBER == userId || cert.UserSN == userId && userIdMatch && userId.Length >= 10)
                     {
                         if (!cert.SubjectDN.Replace(" ", "").Contains("OU="))
                         {
@@ -184,7 +184,7 @@ namespace DranoTec.Helper.SignHash
 
                                 log.Info("bool OU : " + hasOrgUnit.ToString());
 
-                                if (hasUserId.Equals(false) && userId.Length >= 10)
+                                if (!hasUserId && userId.Length >= 10)
                                 {
                                     PDFInfo.ErrMsg = "Authentication failed, Invalid UserID";
                                     PDFInfo.ErrCode = "101";
@@ -194,11 +194,11 @@ namespace DranoTec.Helper.SignHash
                                     return PDFInfo;
                                 }
 
-                                if (certInfo.CertIssuer.Contains("GPKI Sub CA").Equals(false))
+                                if (!certInfo.CertIssuer.Contains("GPKI Sub CA"))
                                 {
                                     log.Info("Cert issuer other than GPKI Sub CA");
 
-                                    if (hasOrgUnit.Equals(false))
+                                    if (!hasOrgUnit)
                                     {
                                         PDFInfo.ErrMsg = "User dont have OU";
 
@@ -237,7 +237,7 @@ namespace DranoTec.Helper.SignHash
 
                                 log.Info("bool OU : " + hasOrgUnit.ToString());
 
-                                if (hasUserId.Equals(false) && userId.Length >= 10)
+                                if (!hasUserId && userId.Length >= 10)
                                 {
                                     PDFInfo.ErrMsg = "Authentication failed, Invalid UserID";
                                     PDFInfo.ErrCode = "101";
@@ -247,11 +247,11 @@ namespace DranoTec.Helper.SignHash
                                     return PDFInfo;
                                 }
 
-                                if (certInfo.CertIssuer.Contains("GPKI Sub CA").Equals(false))
+                                if (!certInfo.CertIssuer.Contains("GPKI Sub CA"))
                                 {
                                     log.Info("Cert issuer other than GPKI Sub CA");
 
-                                    if (hasOrgUnit.Equals(false))
+                                    if (!hasOrgUnit)
                                     {
                                         PDFInfo.ErrMsg = "User dont have OU";
 
