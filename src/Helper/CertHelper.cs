@@ -34,7 +34,7 @@ namespace DranoTec.Helper
             CertDetails certData = new CertDetails();
 
 
-            string[] mykey = { "C", "SN", "SERIALNUMBER", "CN" };
+            string[] wantedKeys = { "C", "SN", "SERIALNUMBER", "CN" };
 
             string gpki_c = null;
             string gpki_surname = null;
@@ -44,11 +44,11 @@ namespace DranoTec.Helper
 
             // The DN is rescanned once per wanted key. The break keeps the first matching
             // component, so duplicate attributes after it are ignored.
-            for (int j = 0; j < mykey.Length; j++)
+            for (int j = 0; j < wantedKeys.Length; j++)
             {
 
                 string[] subjData = subjectdn.Split(',');
-                string mailData = null;
+                string value = null;
 
                 // A DN with no comma yields nothing. gpki_cn then stays null, and so does the full name.
                 if (subjData.Length > 1)
@@ -60,32 +60,32 @@ namespace DranoTec.Helper
 
                         if (parts.Length == 2)
                         {
-                            var key = parts[0].ToString().Trim().ToUpper();
-                            mailData = parts[1].ToString().Trim();
+                            var key = parts[0].Trim().ToUpper();
+                            value = parts[1].Trim();
 
-                            if (string.Equals(key, mykey[j], StringComparison.OrdinalIgnoreCase))
+                            if (string.Equals(key, wantedKeys[j], StringComparison.OrdinalIgnoreCase))
                             {
                                 if (string.Equals(key, "C", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    gpki_c = mailData;
+                                    gpki_c = value;
                                     break;
                                 }
 
                                 if (string.Equals(key, "SN", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    gpki_surname = mailData;
+                                    gpki_surname = value;
                                     break;
                                 }
 
                                 if (string.Equals(key, "SERIALNUMBER", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    gpki_serialnumber = mailData;
+                                    gpki_serialnumber = value;
                                     break;
                                 }
 
                                 if (string.Equals(key, "CN", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    gpki_cn = mailData;
+                                    gpki_cn = value;
                                     break;
                                 }
 
@@ -118,7 +118,7 @@ namespace DranoTec.Helper
 
             // Order of lookups only; each attribute fills its own variable, so reordering changes
             // nothing but the scan order.
-            string[] mykey = { "SERIALNUMBER", "E", "CN", "OU", "O", "L" };
+            string[] wantedKeys = { "SERIALNUMBER", "E", "CN", "OU", "O", "L" };
 
             string ecourt_L = null;
 
@@ -128,11 +128,11 @@ namespace DranoTec.Helper
             string ecourt_OU = null;
             string ecourt_O = null;
 
-            for (int j = 0; j < mykey.Length; j++)
+            for (int j = 0; j < wantedKeys.Length; j++)
             {
 
                 string[] subjData = subjectdn.Split(',');
-                string mailData = null;
+                string value = null;
 
                 if (subjData.Length > 1)
                 {
@@ -143,46 +143,46 @@ namespace DranoTec.Helper
 
                         if (parts.Length == 2)
                         {
-                            var key = parts[0].ToString().Trim().ToUpper();
-                            mailData = parts[1].ToString().Trim();
+                            var key = parts[0].Trim().ToUpper();
+                            value = parts[1].Trim();
 
                             // The key was upper-cased above, so this exact comparison still
                             // matches "cn" written in lower case.
-                            if (key == mykey[j])
+                            if (key == wantedKeys[j])
                             {
                                 if (string.Equals(key, "SERIALNUMBER", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    ecourt_SERIALNUMBER = mailData;
+                                    ecourt_SERIALNUMBER = value;
                                     break;
                                 }
 
                                 if (string.Equals(key, "E", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    ecourt_E = mailData;
+                                    ecourt_E = value;
                                     break;
                                 }
 
                                 if (string.Equals(key, "CN", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    ecourt_CN = mailData;
+                                    ecourt_CN = value;
                                     break;
                                 }
 
                                 if (key == "OU")
                                 {
-                                    ecourt_OU = mailData;
+                                    ecourt_OU = value;
                                     break;
                                 }
 
                                 if (key == "O")
                                 {
-                                    ecourt_O = mailData;
+                                    ecourt_O = value;
                                     break;
                                 }
 
                                 if (key == "L")
                                 {
-                                    ecourt_L = mailData;
+                                    ecourt_L = value;
                                     break;
                                 }
 
@@ -222,7 +222,7 @@ namespace DranoTec.Helper
             CertDetails certData = new CertDetails();
 
             // Same scan as the other parsers, collecting email, serial number, CN and country.
-            string[] mykey = { "E", "SERIALNUMBER", "CN", "C" };
+            string[] wantedKeys = { "E", "SERIALNUMBER", "CN", "C" };
 
             string mykeyEmail = null;
 
@@ -230,11 +230,11 @@ namespace DranoTec.Helper
             string mykeyCN = null;
             string mykeyC = null;
 
-            for (int j = 0; j < mykey.Length; j++)
+            for (int j = 0; j < wantedKeys.Length; j++)
             {
 
                 string[] subjData = subjectdn.Split(',');
-                string mailData = null;
+                string value = null;
 
 				log.Info("partsdn :" + subjData.Length);
 
@@ -249,34 +249,34 @@ namespace DranoTec.Helper
 
 						if (parts.Length == 2)
                         {
-                            var key = parts[0].ToString().Trim().ToUpper();
-                            mailData = parts[1].ToString().Trim();
+                            var key = parts[0].Trim().ToUpper();
+                            value = parts[1].Trim();
 
-                            if (key == mykey[j])
+                            if (key == wantedKeys[j])
                             {
-                                log.Info(mailData);
+                                log.Info(value);
 
                                 if (key == "E")
                                 {
-                                    mykeyEmail = mailData;
+                                    mykeyEmail = value;
                                     break;
                                 }
 
                                 if (key == "SERIALNUMBER")
                                 {
-                                    mykey_SERIALNUMBER = mailData;
+                                    mykey_SERIALNUMBER = value;
                                     break;
                                 }
 
                                 if (key == "CN")
                                 {
-                                    mykeyCN = mailData;
+                                    mykeyCN = value;
                                     break;
                                 }
 
                                 if (key == "C")
                                 {
-                                    mykeyC = mailData;
+                                    mykeyC = value;
                                     break;
                                 }
                             }
@@ -307,7 +307,7 @@ namespace DranoTec.Helper
 
             CertDetails certData = new CertDetails();
 
-            string[] mykey = { "SERIALNUMBER", "E", "CN", "OU", "O", "L" };
+            string[] wantedKeys = { "SERIALNUMBER", "E", "CN", "OU", "O", "L" };
 
             string ecourt_L = null;
 
@@ -319,11 +319,11 @@ namespace DranoTec.Helper
 
             // Same parsing as ECourtCert: the first match per key, components without exactly one
             // '=' skipped, and no full name when CN is missing.
-            for (int j = 0; j < mykey.Length; j++)
+            for (int j = 0; j < wantedKeys.Length; j++)
             {
 
                 string[] subjData = subjectdn.Split(',');
-                string mailData = null;
+                string value = null;
 
                 if (subjData.Length > 1)
                 {
@@ -334,44 +334,44 @@ namespace DranoTec.Helper
 
                         if (parts.Length == 2)
                         {
-                            var key = parts[0].ToString().Trim().ToUpper();
-                            mailData = parts[1].ToString().Trim();
+                            var key = parts[0].Trim().ToUpper();
+                            value = parts[1].Trim();
 
-                            if (key == mykey[j])
+                            if (key == wantedKeys[j])
                             {
                                 if (string.Equals(key, "SERIALNUMBER", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    ecourt_SERIALNUMBER = mailData;
+                                    ecourt_SERIALNUMBER = value;
                                     break;
                                 }
 
                                 if (string.Equals(key, "E", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    ecourt_E = mailData;
+                                    ecourt_E = value;
                                     break;
                                 }
 
                                 if (string.Equals(key, "CN", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    ecourt_CN = mailData;
+                                    ecourt_CN = value;
                                     break;
                                 }
 
                                 if (key == "OU")
                                 {
-                                    ecourt_OU = mailData;
+                                    ecourt_OU = value;
                                     break;
                                 }
 
                                 if (key == "O")
                                 {
-                                    ecourt_O = mailData;
+                                    ecourt_O = value;
                                     break;
                                 }
 
                                 if (key == "L")
                                 {
-                                    ecourt_L = mailData;
+                                    ecourt_L = value;
                                     break;
                                 }
 

@@ -45,124 +45,124 @@ namespace DranoTec.Helper
                 doc.AppendChild(elCertInfo);
 
                 //storage
-                XmlNode elEmail = doc.CreateElement("CertStorage");
-                elEmail.InnerText = certdata.CertStorage;
-                elCertInfo.AppendChild(elEmail);
+                XmlNode element = doc.CreateElement("CertStorage");
+                element.InnerText = certdata.CertStorage;
+                elCertInfo.AppendChild(element);
 
                 //resource
-                elEmail = doc.CreateElement("CertResource");
-                elEmail.InnerText = certdata.CertResource;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("CertResource");
+                element.InnerText = certdata.CertResource;
+                elCertInfo.AppendChild(element);
 
                 //create element CertPath
-                elEmail = doc.CreateElement("CertPath");
-                elEmail.InnerText = certdata.CertPath;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("CertPath");
+                element.InnerText = certdata.CertPath;
+                elCertInfo.AppendChild(element);
 
                 //CertStatus
-                elEmail = doc.CreateElement("CertStatus");
-                elEmail.InnerText = certdata.CertStatus;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("CertStatus");
+                element.InnerText = certdata.CertStatus;
+                elCertInfo.AppendChild(element);
 
                 //CertValidFrom
-                elEmail = doc.CreateElement("CertValidFrom");
-                elEmail.InnerText = certdata.CertValidFrom;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("CertValidFrom");
+                element.InnerText = certdata.CertValidFrom;
+                elCertInfo.AppendChild(element);
 
                 //CertValidTo
-                elEmail = doc.CreateElement("CertValidTo");
-                elEmail.InnerText = certdata.CertValidTo;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("CertValidTo");
+                element.InnerText = certdata.CertValidTo;
+                elCertInfo.AppendChild(element);
 
                 //CertIssuer
-                elEmail = doc.CreateElement("CertIssuer");
-                elEmail.InnerText = certdata.CertIssuer;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("CertIssuer");
+                element.InnerText = certdata.CertIssuer;
+                elCertInfo.AppendChild(element);
 
                 //UserFullName
-                elEmail = doc.CreateElement("UserFullName");
-                elEmail.InnerText = certdata.UserFullName;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("UserFullName");
+                element.InnerText = certdata.UserFullName;
+                elCertInfo.AppendChild(element);
 
                 //userSERIALNUMBER
-                elEmail = doc.CreateElement("userSERIALNUMBER");
-                elEmail.InnerText = certdata.userSERIALNUMBER;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("userSERIALNUMBER");
+                element.InnerText = certdata.userSERIALNUMBER;
+                elCertInfo.AppendChild(element);
 
                 //CertSerialNo
-                elEmail = doc.CreateElement("CertSerialNo");
-                elEmail.InnerText = certdata.CertSerialNo;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("CertSerialNo");
+                element.InnerText = certdata.CertSerialNo;
+                elCertInfo.AppendChild(element);
 
                 //UserEmail
-                elEmail = doc.CreateElement("UserEmail");
-                elEmail.InnerText = certdata.UserEmail;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("UserEmail");
+                element.InnerText = certdata.UserEmail;
+                elCertInfo.AppendChild(element);
 
                 //UserSN
-                elEmail = doc.CreateElement("UserSN");
-                elEmail.InnerText = certdata.UserSN;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("UserSN");
+                element.InnerText = certdata.UserSN;
+                elCertInfo.AppendChild(element);
 
                 //UserOU
-                elEmail = doc.CreateElement("UserOU");
-                elEmail.InnerText = certdata.UserOU;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("UserOU");
+                element.InnerText = certdata.UserOU;
+                elCertInfo.AppendChild(element);
 
                 //UserCountry
-                elEmail = doc.CreateElement("UserCountry");
-                elEmail.InnerText = certdata.UserCountry;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("UserCountry");
+                element.InnerText = certdata.UserCountry;
+                elCertInfo.AppendChild(element);
 
                 //SessionDue
-                elEmail = doc.CreateElement("SessionDue");
-                elEmail.InnerText = certdata.SessionDue;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("SessionDue");
+                element.InnerText = certdata.SessionDue;
+                elCertInfo.AppendChild(element);
 
                 //UserTitle
-                elEmail = doc.CreateElement("UserTitle");
-                elEmail.InnerText = certdata.UserTitle;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("UserTitle");
+                element.InnerText = certdata.UserTitle;
+                elCertInfo.AppendChild(element);
 
                 //UserOrg
-                elEmail = doc.CreateElement("UserOrg");
-                elEmail.InnerText = certdata.UserOrg;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("UserOrg");
+                element.InnerText = certdata.UserOrg;
+                elCertInfo.AppendChild(element);
 
                 //TokenLabel
-                elEmail = doc.CreateElement("TokenLabel");
-                elEmail.InnerText = certdata.TokenLabel;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("TokenLabel");
+                element.InnerText = certdata.TokenLabel;
+                elCertInfo.AppendChild(element);
 
                 //TokenSerialNumber
-                elEmail = doc.CreateElement("TokenSerialNumber");
-                elEmail.InnerText = certdata.TokenSerialNumber;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("TokenSerialNumber");
+                element.InnerText = certdata.TokenSerialNumber;
+                elCertInfo.AppendChild(element);
 
                 //CkaID
-                elEmail = doc.CreateElement("CkaID");
-                elEmail.InnerText = certdata.CkaID;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("CkaID");
+                element.InnerText = certdata.CkaID;
+                elCertInfo.AppendChild(element);
 
                 //CkaLabel
-                elEmail = doc.CreateElement("CkaLabel");
-                elEmail.InnerText = certdata.CkaLabel;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("CkaLabel");
+                element.InnerText = certdata.CkaLabel;
+                elCertInfo.AppendChild(element);
 
                 //SigAlgo
-                elEmail = doc.CreateElement("SigAlgo");
-                elEmail.InnerText = certdata.SigAlgo;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("SigAlgo");
+                element.InnerText = certdata.SigAlgo;
+                elCertInfo.AppendChild(element);
 
                 //certData
-                elEmail = doc.CreateElement("certData");
-                elEmail.InnerText = certdata.CertData;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("certData");
+                element.InnerText = certdata.CertData;
+                elCertInfo.AppendChild(element);
 
                 //subjectdn
-                elEmail = doc.CreateElement("SubjectDN");
-                elEmail.InnerText = certdata.SubjectDN;
-                elCertInfo.AppendChild(elEmail);
+                element = doc.CreateElement("SubjectDN");
+                element.InnerText = certdata.SubjectDN;
+                elCertInfo.AppendChild(element);
 
                 // Saving replaces any existing file at that path.
                 doc.Save(certXmlFile);
@@ -203,7 +203,7 @@ namespace DranoTec.Helper
                         if (reader.IsStartElement())
                         {
                             //return only when you have START tag  
-                            switch (reader.Name.ToString())
+                            switch (reader.Name)
                             {
                                 case "CertSerialNo":
                                     // ReadString returns the element's text and moves the reader

@@ -131,14 +131,14 @@ namespace DranoTec.Helper
 			{
 				store = new Pkcs12Store (certStream, pin.ToCharArray());
 			}
-			string nameHolder = string.Empty;
+			string keyAlias = string.Empty;
 
-			// The first alias with a private key wins. If there is none, nameHolder stays empty.
+			// The first alias with a private key wins. If there is none, keyAlias stays empty.
 			foreach (string alias in store.Aliases)
 			{
 				if (store.IsKeyEntry(alias) && store.GetKey(alias).Key.IsPrivate)
 				{
-					nameHolder = alias;
+					keyAlias = alias;
 					break;
 				}
 			}
@@ -146,7 +146,7 @@ namespace DranoTec.Helper
 			//end
 
 
-			using (X509Certificate2 x509cert = new X509Certificate2(DotNetUtilities.ToX509Certificate(store.GetCertificate(nameHolder).Certificate)))
+			using (X509Certificate2 x509cert = new X509Certificate2(DotNetUtilities.ToX509Certificate(store.GetCertificate(keyAlias).Certificate)))
 			{
 
 				// With only a store name given, the store location is the current user.
@@ -172,10 +172,10 @@ namespace DranoTec.Helper
 					// write base 64 string 
 					log.Info("Write Base64 string");
 
-					string str = Convert.ToBase64String(rawDataCert);
+					string certBase64 = Convert.ToBase64String(rawDataCert);
 
 					// PEM wrapping of the DER bytes. The verification service receives this text.
-					string certString = "-----BEGIN CERTIFICATE-----\n" + str + "\n-----END CERTIFICATE-----";
+					string certString = "-----BEGIN CERTIFICATE-----\n" + certBase64 + "\n-----END CERTIFICATE-----";
 
 
 					log.Info("ENCODED : " + certString);
@@ -228,7 +228,7 @@ namespace DranoTec.Helper
 		                //ISSUER DN PARSE
 		                 string[] subjData = x509cert.Issuer.Split(',');
 		                 string certIssuedBy = null;
-		                 string certIssuer = null;
+		                 string value = null;
 
 		                 // The issuer DN is split on every comma and equals sign, and the loop
 		                 // stops at the first CN. A component without '=' has no value.
@@ -236,12 +236,12 @@ namespace DranoTec.Helper
 		                 {
 
 		                     var parts = subjData[s].Split('=');
-		                     var key = parts[0].ToString().Trim().ToUpper();
-		                     certIssuer = parts.Length > 1 ? parts[1].ToString().Trim() : null;
+		                     var key = parts[0].Trim().ToUpper();
+		                     value = parts.Length > 1 ? parts[1].Trim() : null;
 
 		                     if (key == "CN")
 		                     {
-		                         certIssuedBy = certIssuer;
+		                         certIssuedBy = value;
 
 		                         break;
 		                     }
@@ -305,7 +305,7 @@ namespace DranoTec.Helper
 
                         certData.SubjectDN = subjectdn;
                         certData.CertIssuer = certIssuedBy;
-                        certData.CertData = str;
+                        certData.CertData = certBase64;
                         certData.CertSerialNo = serialNumber;
                         certData.CertValidFrom = validFrom;
                         certData.CertValidTo = validTo;

@@ -133,9 +133,9 @@ namespace DranoTec.Helper
                             log.Info("  Label:              " + tokenInfo.Label);
                             log.Info("  HardwareVersion:    " + tokenInfo.HardwareVersion);
 
-                            double val = System.Convert.ToDouble(tokenInfo.HardwareVersion, System.Globalization.CultureInfo.InvariantCulture);
-                            double val2 = 7.0;
-                            int cmp = val.CompareTo(val2);
+                            double hardwareVersion = System.Convert.ToDouble(tokenInfo.HardwareVersion, System.Globalization.CultureInfo.InvariantCulture);
+                            double minimumVersion = 7.0;
+                            int cmp = hardwareVersion.CompareTo(minimumVersion);
                             // The certificate is read from the first slot with a token, so its label and serial are kept.
                             LabelToken = LabelToken ?? tokenInfo.Label;
                             SerialNumberToken = SerialNumberToken ?? tokenInfo.SerialNumber;
@@ -285,15 +285,15 @@ namespace DranoTec.Helper
                             string serialNumberToken = x509Cert2.GetSerialNumberString();
                             string[] issuer = x509Cert2.Issuer.Split(',');
                             string cn = null;
-                            string value2 = null;
+                            string value = null;
                             for (int j = 0; j < issuer.Length; j++)
                             {
                                 string[] values = issuer[j].Split('=');
                                 string key = values[0].Trim().ToUpper();
-                                value2 = values.Length > 1 ? values[1].Trim() : null;
+                                value = values.Length > 1 ? values[1].Trim() : null;
                                 if (key == "CN")
                                 {
-                                    cn = value2;
+                                    cn = value;
                                     break;
                                 }
                             }
