@@ -13,7 +13,7 @@ namespace DranoTec.Handler
         {
         }
 
-        public enum MessageResult : int
+        public enum MessageResult
         {
             NONE, OK, CANCEL, ABORT, RETRY, IGNORE, YES, NO, PIN
         }

@@ -27,13 +27,13 @@ namespace DranoTec.Helper
             //TxID is yyyyMMddHHmmss()
             var reqDateTime = System.DateTime.Now.ToString("yyyyMMddHHmmss");
 
-			CertVerifierService.MTIDCertVerifierWS wsTest = new CertVerifierService.MTIDCertVerifierWS();
-			CertVerifierService.VerifyCertRequestData myverifyCertRequestData = new CertVerifierService.VerifyCertRequestData();
+			CertVerifierService.MTIDCertVerifierWS verifierClient = new CertVerifierService.MTIDCertVerifierWS();
+			CertVerifierService.VerifyCertRequestData requestData = new CertVerifierService.VerifyCertRequestData();
 
-			myverifyCertRequestData.x509Certificate = x509certString;
+			requestData.x509Certificate = x509certString;
 
-            var CertVerifierWSClientResult = wsTest.CallMTIDCertVerifierWS(CertVerifierService.VerifyCertRequestSource.TGATE, reqDateTime, wsUsername, wsPassword, CertVerifierService.VerifyCertRequestEventName.CertVerifierService,
-                                                                              myverifyCertRequestData, out resultStr);
+            var CertVerifierWSClientResult = verifierClient.CallMTIDCertVerifierWS(CertVerifierService.VerifyCertRequestSource.TGATE, reqDateTime, wsUsername, wsPassword, CertVerifierService.VerifyCertRequestEventName.CertVerifierService,
+                                                                              requestData, out resultStr);
 
 			log.Info("TxID : " + reqDateTime);
 

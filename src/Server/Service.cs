@@ -77,10 +77,10 @@ namespace DranoTec.Server
 				// must run before Convert.FromBase64String turns it into PFX bytes.
 				string encryptedBase64 = File.ReadAllText(certPath, System.Text.Encoding.UTF8);
 				EncryptDecryptHelper decryption = new EncryptDecryptHelper(initVector, keySize);
-				byte[] cer4 = Convert.FromBase64String(decryption.DecryptString(encryptedBase64, passPhrase));
+				byte[] pfxBytes = Convert.FromBase64String(decryption.DecryptString(encryptedBase64, passPhrase));
 
 				string Password = "<pfx-password>";
-				cert = new X509Certificate2(cer4, Password);
+				cert = new X509Certificate2(pfxBytes, Password);
 				log.Info("Successfully loaded certificate");
 			}
 			catch (Exception ex)
