@@ -69,8 +69,6 @@ namespace DranoTec
 				if (url != null)
 				{
 					var path = url.Path;
-					var list = Path.GetFileName(path);
-
 					var content = File.ReadAllText(path);
 
 					string ext = Path.GetExtension(path);
@@ -93,8 +91,7 @@ namespace DranoTec
 				if (FilePath != null && (FileExt == ".p12" || FileExt == ".pfx") && this.SoftCertPin.StringValue != "")
 				{
 					Helper.ReadSoftCert readSoft = new Helper.ReadSoftCert();
-					Helper.CertDetails CardDetails = new Helper.CertDetails();
-					CardDetails = readSoft.GetSoftCert("SafeNet", FilePath, softCertPassword);
+					Helper.CertDetails CardDetails = readSoft.GetSoftCert("SafeNet", FilePath, softCertPassword);
 					if (CardDetails.ErrCode == "000")
 					{
 						NSStoryboard storyBoard = NSStoryboard.FromName("Main", null);
@@ -165,8 +162,7 @@ namespace DranoTec
 			{
 				string tokenpin = this.TokenPin.StringValue;
 				Helper.ReadTokenCert readToken = new Helper.ReadTokenCert();
-				Helper.CertDetails CardDetails = new Helper.CertDetails();
-				CardDetails = readToken.GetTokenCert("Token", ErrorMsg, tokenpin);
+				Helper.CertDetails CardDetails = readToken.GetTokenCert("Token", ErrorMsg, tokenpin);
 				if (CardDetails.ErrCode == "000")
 				{
 					NSStoryboard storyBoard = NSStoryboard.FromName("Main", null);

@@ -30,7 +30,7 @@ namespace DranoTec.Helper
                         {
                             foreach (Net.Pkcs11Interop.HighLevelAPI.Slot slot in pkcs11.GetSlotList(Net.Pkcs11Interop.Common.SlotsType.WithTokenPresent))
                             {
-                                if (slot.GetSlotInfo().SlotFlags.TokenPresent.Equals(true))
+                                if (slot.GetSlotInfo().SlotFlags.TokenPresent)
                                 {
                                     checkToken = name;
                                     log.Info("Detected Token" + checkToken);

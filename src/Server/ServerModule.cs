@@ -23,7 +23,7 @@ namespace DranoTec.Server
     {
         public int UntitledWindowCount { get; set; } = 1;
         private CertDetailViewController CertDetailViewController => appDelegate.CertDetailViewController;
-        private LeftViewController LeftViewOpenSubviewMyCert => appDelegate.LeftViewController;
+        private LeftViewController LeftViewController => appDelegate.LeftViewController;
         private TokenPinViewController TokenViewController => appDelegate.TokenPinViewController;
         private AppDelegate appDelegate => ((AppDelegate)NSApplication.SharedApplication.Delegate);
         public static string GetTimestamp(DateTime value)
@@ -88,7 +88,7 @@ namespace DranoTec.Server
                         {
                             var certdata = cert.CertData;
                             var x509 = new X509Certificate2(Convert.FromBase64String(certdata));
-                            if (x509.Subject.Contains(fixUserID).Equals(true) && fixUserID.Length >= 10)
+                            if (x509.Subject.Contains(fixUserID) && fixUserID.Length >= 10)
                             {
                                 statusInfo.ErrCode = "000";
                                 statusInfo.ErrMsg = "Success";
@@ -203,11 +203,10 @@ namespace DranoTec.Server
                         CertXMLInfoHandler objCertXMLInfoHandler = new CertXMLInfoHandler();
                         string file = ConfigurationManager.AppSettings.Get("CertData");
                         objCertXMLInfoHandler.ReadCertXML(currDir + file);
-                        PDFInfo PDFStatus = new PDFInfo();
 
                         DranoTec.Helper.SignHash.Signing sign = new DranoTec.Helper.SignHash.Signing();
 
-                        PDFStatus = sign.SignPDF(EncryptedSignContent);
+                        PDFInfo PDFStatus = sign.SignPDF(EncryptedSignContent);
 
                         var cert = objCertXMLInfoHandler.ReadCertXML(currDir + file);
 
@@ -472,7 +471,7 @@ namespace DranoTec.Server
                             else if (x509.ErrCode == "000" && (x509.userSERIALNUMBER != userID || x509.UserSN != userID)
                                 && x509.CertStatus.Equals("valid", StringComparison.CurrentCultureIgnoreCase))
                             {
-                                if (x509.SubjectDN.Contains(userID).Equals(true) && userID.Length >=10)
+                                if (x509.SubjectDN.Contains(userID) && userID.Length >=10)
                                 {
                                     log.Info("Subject DN : " + x509.SubjectDN);
                                     statusInfo.ErrCode = "000";
@@ -557,7 +556,7 @@ namespace DranoTec.Server
                                 log.Info("Try to find ID " + userID + "from SubjectDN");
                                 log.Info("SubjectDN : " + x509.SubjectDN);
 
-                                if (x509.SubjectDN.Contains(userID).Equals(true) && userID.Length >= 10)
+                                if (x509.SubjectDN.Contains(userID) && userID.Length >= 10)
                                 {
                                     statusInfo.ErrCode = "000";
                                     statusInfo.ErrMsg = "Success";

@@ -80,13 +80,10 @@ namespace DranoTec.Server
                 certHandler.ReadCertXML(appPath + certDataCfg);
 
                 //sign PDF hash
-                PDFInfo docResult = new PDFInfo();
-                CertDetails details = new CertDetails();
-
                 Helper.SignHash.Pkcs7Signature.SigningPkcs7 Sign = new Helper.SignHash.Pkcs7Signature.SigningPkcs7();
-                docResult = Sign.SignPDF(signObj);
+                PDFInfo docResult = Sign.SignPDF(signObj);
 
-                details = certHandler.ReadCertXML(appPath + certDataCfg);
+                CertDetails details = certHandler.ReadCertXML(appPath + certDataCfg);
                 storageType = details.CertStorage;
                 log.Info("Storage : " + storageType);
 
